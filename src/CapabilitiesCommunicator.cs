@@ -8,7 +8,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Utility;
 
-internal class CapabilitiesCommunicator : NfcMemoryBankBase
+internal abstract class CapabilitiesCommunicator : NfcMemoryBankBase
 {
     private const int DIRTY_BYTES_BLOCK_ADDRESS = 0x21;
     private readonly NfcAdapter _adapter;

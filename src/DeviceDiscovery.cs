@@ -44,7 +44,7 @@ internal class DeviceDiscovery : DiscoverService
             byte[] sectorData;
             ResultValue result = _adapter.ReadRfTag(ResourceAccess.GetInt(RF_BLOCK_ADDRESS_SECTOR_1), out sectorData);
             // A failed read keeps the memorybank type set above, so the node is still added.
-            if (result == ResultValue.Ok)
+            if (result == ResultValue.Success)
             {
                 if (sectorData[ResourceAccess.GetInt(7)] == ResourceAccess.GetInt(7))
                 {
@@ -66,7 +66,7 @@ internal class DeviceDiscovery : DiscoverService
             raiseIdentify();
             return;
         }
-        _identification.Identify(_device);
+        _identification.ReadDeviceInfo(_device);
         raiseIdentify();
     }
 

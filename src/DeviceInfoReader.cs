@@ -84,7 +84,7 @@ internal class DeviceInfoReader : DeviceIdentifier
 			// Convert.ToByte throws OverflowException if the stored offset or length is above 255.
 			var communicationResult = _memoryManager.ReadMemoryBank(device, NFC_IDENTIFICATION, Convert.ToByte(parameters.Offset), Convert.ToByte(parameters.BytesToRead));
 
-			if (communicationResult.Result == ResultValue.Ok)
+			if (communicationResult.Result == ResultValue.Success)
 			{
 				// Decodes with the system's default code page and strips trailing NUL padding from
 				// the fixed-length field.
@@ -107,7 +107,7 @@ internal class DeviceInfoReader : DeviceIdentifier
 
 			// A failed read returns without setting Version or VersionRead, even if the other part
 			// could be read.
-			if (communicationResult.Result != ResultValue.Ok)
+			if (communicationResult.Result != ResultValue.Success)
 			{
 				return;
 			}
@@ -127,7 +127,7 @@ internal class DeviceInfoReader : DeviceIdentifier
 		{
 			var communicationResult = _memoryManager.ReadMemoryBank(device, NFC_IDENTIFICATION, Convert.ToByte(parameters.Offset), Convert.ToByte(parameters.BytesToRead));
 
-			if (communicationResult.Result != ResultValue.Ok)
+			if (communicationResult.Result != ResultValue.Success)
 			{
 				return;
 			}
@@ -153,7 +153,7 @@ internal class DeviceInfoReader : DeviceIdentifier
 		{
 			var communicationResult = _memoryManager.ReadMemoryBank(device, NFC_IDENTIFICATION, Convert.ToByte(parameters.Offset), Convert.ToByte(parameters.BytesToRead));
 
-			if (communicationResult.Result == ResultValue.Ok)
+			if (communicationResult.Result == ResultValue.Success)
 			{
 				var deviceType = ConvertToDeviceType(communicationResult.Data[0]);
 				// The type is appended to the list, so calling this again for the same device adds

@@ -54,7 +54,7 @@ internal abstract partial class NfcMemoryBankBase
 
     internal abstract CommunicationResult ReadBankContents(List<ushort> memoryBankIds);
 
-    internal abstract CommunicationResult createIndiceValueArray(IEnumerable<ushort> memoryBankIds, out List<int> indices);
+    internal abstract CommunicationResult FindBankIndices(IEnumerable<ushort> memoryBankIds, out List<int> indices);
 
     protected NfcMemoryBankBase(NfcAdapter adapter, MemoryBankRegistry nfcDataStructure)
     {
@@ -106,7 +106,7 @@ internal abstract partial class NfcMemoryBankBase
 
     public virtual void HandleNodeStatus(NetworkNode node, ReadWriteStatus status)
     {
-        OnStatusChanged(this, new OwpInitializeEventArgs(true, null, false));
+        OnCapabilitiesInitializationDone(this, new OwpInitializeEventArgs(true, null, false));
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ internal abstract partial class NfcMemoryBankBase
     {
         if (memoryBankIds == null)
         {
-            throw new ArgumentNullException(ErrorMessages.ha(8131));
+            throw new ArgumentNullException(ErrorMessages.GetMessage(8131));
         }
         // An empty list returns the success code with no data and touches nothing on the tag.
         if (!memoryBankIds.Any())
@@ -297,7 +297,7 @@ internal abstract partial class NfcMemoryBankBase
         var writeResult = CommitMemoryBanks(null, memoryBankIds, ResourceAccess.GetInt(6) != 0);
         // The dirty bytes are committed only after every bank has succeeded, so a failed bank
         // commit never updates the dirty markers.
-        if (writeResult.Result == ResultValue.ResultSuccessful)
+        if (writeResult.Result == ResultValue.Success)
         {
             writeResult = CommitDirtyBytes();
         }
@@ -308,7 +308,7 @@ internal abstract partial class NfcMemoryBankBase
     internal CommunicationResult WriteMemoryBanks(List<ushort> allWritableMemoryBanks, List<ushort> memoryBankIds)
     {
         if (memoryBankIds == null)
-            throw new ArgumentNullException(ErrorMessages.ha(8131));
+            throw new ArgumentNullException(ErrorMessages.GetMessage(8131));
 
         // An empty list returns the success code without writing the dirty bytes.
         if (!memoryBankIds.Any())
@@ -316,7 +316,7 @@ internal abstract partial class NfcMemoryBankBase
 
         var writeResult = CommitMemoryBanks(allWritableMemoryBanks, memoryBankIds, ResourceAccess.GetInt(7) != 0);
 
-        if (writeResult.Result == ResultValue.ResultSuccessful)
+        if (writeResult.Result == ResultValue.Success)
             writeResult = CommitDirtyBytes();
 
         return writeResult;
@@ -373,7 +373,7 @@ internal abstract partial class NfcMemoryBankBase
 
     #region Protected Methods
 
-    protected virtual void OnStatusChanged(object sender, StatusEventArgs eventArgs)
+    protected virtual void OnCapabilitiesInitializationDone(object sender, StatusEventArgs eventArgs)
     {
         // The handler is copied to a local first, so an unsubscribe on another thread after the
         // null check cannot cause a null call.
@@ -394,8 +394,8 @@ internal abstract partial class NfcMemoryBankBase
         if (!isDaliSpecMb && address < BaseAddress)
         {
             throw new ArgumentOutOfRangeException(
-                ErrorMessages.ha(8141),
-                string.Format(NfcCommunication.Strings.ResourceMessage01, string.Format(ErrorMessages.ha(8149), BaseAddress)));
+                ErrorMessages.GetMessage(8141),
+                string.Format(NfcCommunication.Strings.ResourceMessage01, string.Format(ErrorMessages.GetMessage(8149), BaseAddress)));
         }
 
         //Calculate address
@@ -625,8 +625,8 @@ internal abstract partial class NfcMemoryBankBase
         // This is reached only for a header address with no cached answer. ReadBytes sends only
         // addresses at or below the limit here.
         throw new ArgumentOutOfRangeException(
-            ErrorMessages.ha(8141),
-            string.Format(NfcCommunication.Strings.ResourceMessage01, ErrorMessages.ha(8163)));
+            ErrorMessages.GetMessage(8141),
+            string.Format(NfcCommunication.Strings.ResourceMessage01, ErrorMessages.GetMessage(8163)));
     }
 
     /// <summary>
@@ -656,8 +656,8 @@ internal abstract partial class NfcMemoryBankBase
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), data);
         }
         throw new ArgumentOutOfRangeException(
-            ErrorMessages.ha(8141),
-            string.Format(NfcCommunication.Strings.ResourceMessage01, ErrorMessages.ha(8165)));
+            ErrorMessages.GetMessage(8141),
+            string.Format(NfcCommunication.Strings.ResourceMessage01, ErrorMessages.GetMessage(8165)));
     }
     #endregion
 }

@@ -71,6 +71,20 @@ internal class NfcMemoryBankManager : INfcMemoryManager
     private NfcMemoryBankBase _nfcMemoryBankHandler;
     #endregion
 
+    #region constructor
+    internal NfcMemoryBankManager(NfcAdapter adapter)
+    {
+        _adapter = adapter;
+        _modifiedMemoryBanksInThisWriteSession = new HashSet<ushort>();
+        _multioneDirtyBytesModifiedMemoryBanksInThisWriteSession = new HashSet<ushort>();
+    }
+    #endregion
+
+    #region public properties
+    /// <summary> Seconds that the initialization polls for the tag. </summary>
+    public int Timeout { get; set; } = 5;
+    #endregion
+
     #region public events
     public event EventHandler<StatusEventArgs> ReadOwpCapabilitiesDone;
     #endregion
@@ -306,7 +320,7 @@ internal class NfcMemoryBankManager : INfcMemoryManager
             return allRead;
         }
 
-        if (node.MemorybankType == PhysicalType.Multione)
+        if (node.MemorybankType == MemorybankType.Multi1)
         {
             foreach (ushort id in multioneDirtyMemorybankIds)
             {
@@ -457,7 +471,7 @@ internal class NfcMemoryBankManager : INfcMemoryManager
         //convert for upcounting memorybanks
         ushort memoryBankId = mbId;
         // Only Multione nodes have their ids converted; all others pass through unchanged.
-        if (node.MemorybankType == PhysicalType.Multione)
+        if (node.MemorybankType == MemorybankType.Multi1)
         {
             memoryBankId = MemoryBankConverter.ConvertMemorybankNumber(mbId, true, node.SupportsSubMemoryBanks);
         }
@@ -478,7 +492,7 @@ internal class NfcMemoryBankManager : INfcMemoryManager
         {
             return memoryBankIds;
         }
-        if (node.MemorybankType == PhysicalType.Multione)
+        if (node.MemorybankType == MemorybankType.Multi1)
         {
             foreach (ushort mbId in memorybankIds)
             {

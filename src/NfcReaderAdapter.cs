@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -20,59 +21,71 @@ internal class NfcReaderAdapter : NfcAdapter
     private string _deviceUid;
 
     private bool _readerSelected;
+
+    private NfcReader _reader;
+
+    private bool _useSupportedReadersOnly = true;
+
+    public event EventHandler<OwpAccessEventArgs> OwpAccessEvent;
+    public event EventHandler<LogMessageEventArgs> LogMessageEvent;
+    public event EventHandler UpdateEvent;
+    public event EventHandler<CommunicationStatusEventArgs> AccessingDiscoverStatus;
+    public event EventHandler<CommunicationStatusEventArgs> AccessingIdentifyStatus;
+    public event EventHandler<NfcReaderUpdateEventArgs> DetectedNfcReaderUpdate;
+
     /// <summary>
     /// Initializes to the wrapper object.
     /// </summary>
     internal NfcReaderAdapter()
     {
-        // Starts empty so GetDeviceUid never returns null before the first ReadDeviceUid.
+        // Starts empty so GetUniqueChipId never returns null before the first SelectDevice.
         _deviceUid = string.Empty;
         _readerSelected = false;
     }
 
     /// <summary>
-    /// Returns the device unique id that was retrieved by the last call to ReadDeviceUid.
+    /// Returns the device unique id that was retrieved by the last call to SelectDevice.
     /// </summary>
     /// <returns></returns>
-    public string GetDeviceUid() => _deviceUid;
+    public string GetUniqueChipId() => _deviceUid;
 
     /// <summary>
     /// Returns the result of establishing the connection to the selected NFC reader.
     /// </summary>
     /// <returns>The enum result of the connection attempt.</returns>
-    public NfcResult GetResultCode() => _readerSelected ? (NfcResult)NativeNfc.NfcEstablish() : NfcResult.ConnectionError;
+    public NfcResult InitializeCommunication() => _readerSelected ? (NfcResult)NativeNfc.NfcEstablish() : NfcResult.ConnectionError;
 
     /// <summary>
     /// Has found a card on the NFC reader
     /// </summary>
     /// <returns></returns>
-    public bool HasTagData() => _readerSelected ? NativeNfc.NfcFoundCard() > 0 : false;
+    public bool DiscoverRfTag() => _readerSelected ? NativeNfc.NfcFoundCard() > 0 : false;
 
     /// <summary>
     /// Was to find if the library has locked onto a tag. We dont need this a aLOFT locking mechanism is not going
     /// to be used. Lets leave in for future potential.
     /// </summary>
     /// <returns></returns>
-    public bool HasPendingData() => _readerSelected ? NativeNfc.NfcLocked() > 0 : false;
+    public bool SelectRfTag() => _readerSelected ? NativeNfc.NfcLocked() > 0 : false;
 
     /// <summary>
     /// This function queries the interop layer to see if the device is still connected
     /// </summary>
     /// <returns></returns>
-    public bool HasBlockData() => _readerSelected ? NativeNfc.NfcCheckConnection() > 0 : false;
+    public bool IsReaderSelected() => _readerSelected ? NativeNfc.NfcCheckConnection() > 0 : false;
 
     /// <summary>
     /// Reads the device unique id from the NFC reader and stores it for later retrieval.
     /// </summary>
     /// <returns></returns>
-    public bool ReadDeviceUid()
+    public bool SelectDevice()
     {
-        // Every native call in this class is guarded by _readerSelected; until SelectReader has
+        // Every native call in this class is guarded by _readerSelected; until SetReaderToUse has
         // run, each method returns a neutral value without touching the library.
         if (!_readerSelected) return false;
         var builder = new StringBuilder();
         byte result = NativeNfc.ReadDeviceUid(builder, out _);
-        // The stored id is overwritten even when the read fails, so GetDeviceUid can then return
+        // The stored id is overwritten even when the read fails, so GetUniqueChipId can then return
         // whatever the library left in the buffer.
         _deviceUid = builder.ToString();
         return result > 0;
@@ -82,7 +95,7 @@ internal class NfcReaderAdapter : NfcAdapter
     /// Returns a string representation of the device firmware.
     /// </summary>
     /// <returns></returns>
-    public string GetDeviceInfo()
+    public string GetVersion()
     {
         if (!_readerSelected) return string.Empty;
         var builder = new StringBuilder();
@@ -106,7 +119,7 @@ internal class NfcReaderAdapter : NfcAdapter
     /// Returns the NFC hardware version as an 8 bit representation.
     /// </summary>
     /// <returns></returns>
-    public byte? GetOptionalByte()
+    public byte? GetHardwareVersion()
     {
         if (!_readerSelected) return null;
         byte hardwareVersion;
@@ -119,7 +132,7 @@ internal class NfcReaderAdapter : NfcAdapter
     /// Returns a string representation of the device product version.
     /// </summary>
     /// <returns></returns>
-    public string GetReaderSerial()
+    public string GetApplicationName()
     {
         if (!_readerSelected) return string.Empty;
         var builder = new StringBuilder();
@@ -218,27 +231,70 @@ internal class NfcReaderAdapter : NfcAdapter
     /// Passes the connected NFC reader to the underlying library so that all communications are over this device.
     /// </summary>
     /// <param name="reader">The chosen NFC reader from the UI operator task.</param>
-    public void SelectReader(NfcReader reader)
+    public void SetReaderToUse(NfcReader reader)
     {
         // The flag is set only after the native call returns; if SetNfcReader throws, the adapter
         // stays unselected.
         NativeNfc.SetNfcReader(reader.UniqueId, reader.ReaderName);
         _readerSelected = true;
+        _reader = reader;
     }
 
     /// <summary>
     /// Passes the Odm id to the underlying NFC interop layer for use in the device check.
     /// </summary>
     /// <param name="odmId">The Odm id being passed from the root of the application.</param>
-    public void SetOdmId(int odmId)
+    public void SetReadableMemorybankLength(int odmId)
     {
         NativeNfc.SetOdmId(odmId);
     }
 
-    public void ReleaseReader()
+    public void Initialize()
     {
         // The call is skipped when no reader was selected, and _readerSelected is left true
         // afterwards.
         if (_readerSelected) NativeNfc.CreateObjects();
     }
+
+    public ResultValue ReadRfTag(int block, out byte[] nfcData) => ReadBlock(block, out nfcData);
+
+    public int GetMaxReadBlockBytesAmount() => NativeNfc.GetMaxReadBlockBytesAmount();
+
+    public bool IsNativeSnfcReader() => _reader?.Type == NfcReaderType.SnfcReader;
+
+    public bool IsLCN9630Selected() => _reader?.ReaderName == NfcMessageStrings.ZentevikLCN9630HardwareName;
+
+    public bool StopCurrentCommunication()
+    {
+        _readerSelected = false;
+        return true;
+    }
+
+    public NfcReader[] GetAllConnectedReaders() => NfcReaderDetection.GetConnectedReaders(_useSupportedReadersOnly).ToArray();
+
+    public NfcReader GetReaderSelected() => _reader;
+
+    public void SetUseSupportedReadersOnly(bool useSupportedReadersOnly) => _useSupportedReadersOnly = useSupportedReadersOnly;
+
+    public NfcResult WriteSubCommand(byte[] subCommand, int commandLength, OwpWriteOption writeOption, int dcParam) => throw new NotSupportedException();
+
+    public NfcResult StayPowerOn(bool stayPowerOn) => throw new NotSupportedException();
+
+    public bool GetIsRfTagRead() => SelectRfTag();
+
+    public void KillCommunication() => StopCurrentCommunication();
+
+    public NfcResult ResetCommunication() => InitializeCommunication();
+
+    public void SetDiscoverFlag(bool setDiscoverFlag)
+    {
+    }
+
+    public string GetSnfcLibraryVersion() => GetVersion();
+
+    public NfcResult CancelWaitForTag() => NfcResult.Ok;
+
+    public int GetVirtualDevicesCount() => DiscoverRfTag() ? 1 : 0;
+
+    public TagElement[] GetVirtualDeviceList() => new TagElement[0];
 }

@@ -66,7 +66,66 @@ namespace NfcCommunication
 		/// </summary>
 		/// <returns>The application name</returns>
 		string GetApplicationName();
-				
+
+		/// <summary>
+		/// Makes the objects of the library anew; the selected reader stays selected.
+		/// </summary>
+		void Initialize();
+
+		/// <summary>
+		/// Reads one block of the tag.
+		/// </summary>
+		/// <param name="block">The block number to read from.</param>
+		/// <param name="nfcData">The data of the block.</param>
+		/// <returns>The result of the read</returns>
+		ResultValue ReadBlock(int block, out byte[] nfcData);
+
+		/// <summary>
+		/// Writes one block of the tag.
+		/// </summary>
+		/// <param name="block">The block number to write to.</param>
+		/// <param name="value">The bytes to write.</param>
+		/// <returns>The result of the write</returns>
+		ResultValue WriteBlock(int block, byte[] value);
+
+		/// <summary>
+		/// Finds and selects the tag and reads its unique id.
+		/// </summary>
+		/// <returns>TRUE, if the unique id was read.</returns>
+		bool SelectDevice();
+
+		/// <summary>
+		/// Passes the readable memorybank length of the tag header to the library.
+		/// </summary>
+		/// <param name="length">The readable memorybank length.</param>
+		void SetReadableMemorybankLength(int length);
+
+		/// <summary>
+		/// Gets the maximum amount of bytes that the library reads in one block read.
+		/// </summary>
+		/// <returns>The readable memorybank length last passed to the library</returns>
+		int GetMaxReadBlockBytesAmount();
+
+		/// <summary>
+		/// Checks whether a tag is in the field of the selected reader.
+		/// </summary>
+		/// <returns>TRUE, if a tag was found.</returns>
+		bool DiscoverRfTag();
+
+		/// <summary>
+		/// Checks whether the library has locked onto the tag.
+		/// </summary>
+		/// <returns>TRUE, if the tag is selected.</returns>
+		bool SelectRfTag();
+
+		/// <summary>
+		/// Reads one block of the tag during a discover.
+		/// </summary>
+		/// <param name="block">The block number to read from.</param>
+		/// <param name="nfcData">The data of the block.</param>
+		/// <returns>The result of the read</returns>
+		ResultValue ReadRfTag(int block, out byte[] nfcData);
+
 		#endregion
 
         #region Public methods - derived from PlatformFunctions

@@ -189,8 +189,8 @@ namespace NfcCommunication
 		private void SubscribeToEvents()
 		{
 			// Completion of the discover service is forwarded to the public events.
-			_discover.KillDiscoverEvent += OnDiscoverAfterDiscoveryDone;
-			_discover.KillIdentifyEvent += OnDiscoverAfterIdentifyDone;
+			_discover.DiscoverCompleted += OnDiscoverAfterDiscoveryDone;
+			_discover.IdentifyCompleted += OnDiscoverAfterIdentifyDone;
 		}
 
 		/// <summary>
@@ -198,8 +198,8 @@ namespace NfcCommunication
 		/// </summary>
 		private void UnsubscribeToEvents()
 		{
-			_discover.KillDiscoverEvent -= OnDiscoverAfterDiscoveryDone;
-			_discover.KillIdentifyEvent -= OnDiscoverAfterIdentifyDone;
+			_discover.DiscoverCompleted -= OnDiscoverAfterDiscoveryDone;
+			_discover.IdentifyCompleted -= OnDiscoverAfterIdentifyDone;
 		}
 
 		#endregion
@@ -527,7 +527,7 @@ namespace NfcCommunication
 
 			// Success means Detected, a missing chip means NotDetected, and any other result means
 			// Unavailable.
-			return result == NfcResult.Success
+			return result == NfcResult.Ok
 				? InterfaceConnectionStatus.Detected
 				: (result == NfcResult.NfcChipNotAvailable
 					? InterfaceConnectionStatus.NotDetected
@@ -646,7 +646,7 @@ namespace NfcCommunication
 
 				// Polls until the LCN9630 reader opens and the layout can be read. Other readers
 				// never succeed here and simply run until the timeout.
-				if (_adapter.InitializeCommunication() == NfcResult.Success && _adapter.IsLCN9630Selected())
+				if (_adapter.InitializeCommunication() == NfcResult.Ok && _adapter.IsLCN9630Selected())
 				{
 					var result = _memoryManager.ReadMemoryBankLayout();
 					success = result.HasValue;
@@ -737,7 +737,7 @@ namespace NfcCommunication
 			// earlier one.
 			foreach (var value in Settings.Groups[0].Values)
 			{
-				foreach (var item in value.XmlItems)
+				foreach (var item in value.Items)
 				{
 					if (item.Name != interfaceStr)
 						continue;
@@ -1081,7 +1081,7 @@ namespace NfcCommunication
 		/// <param name="rootNode">The root node is the start node to base the discover of the NFC chips</param>
 		public void Discover(NetworkNode rootNode)
 		{
-			_discover.Start(rootNode);
+			_discover.DiscoverDevices(rootNode);
 		}
 
 
@@ -1092,7 +1092,7 @@ namespace NfcCommunication
 		public void Identify(NetworkNode rootNode)
 		{
 			// The root node is not used; identify acts on what the last discover found.
-			_discover.StartIdentify();
+			_discover.Identify();
 		}
 
 		/// <summary>

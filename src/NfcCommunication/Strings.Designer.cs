@@ -264,5 +264,14 @@ namespace NfcCommunication {
                 return ResourceManager.GetString(ConstantStrings.LocateDevice_3698, resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Needs update.
+        /// </summary>
+        internal static string NeedsUpdate {
+            get {
+                return ResourceManager.GetString(ConstantStrings.NeedsUpdate, resourceCulture);
+            }
+        }
     }
 }

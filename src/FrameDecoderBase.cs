@@ -1,0 +1,89 @@
+using System.Collections.Generic;
+using System.Linq;
+using NfcCommunication;
+
+/// <summary>
+/// Reads the memory bank table of a tag with header version 1.
+/// </summary>
+internal class FrameDecoderBase : TagMemoryReader
+{
+    /// <summary> Address of the first memory bank entry in sector 1 </summary>
+    protected const int MEMORYBANK_TABLE_START = 10;
+    /// <summary> First address of the dirty bytes that the checksum leaves out </summary>
+    private const int DIRTY_BYTES_HEADER_START = 4;
+    /// <summary> First address after the dirty bytes that the checksum leaves out </summary>
+    private const int DIRTY_BYTES_HEADER_END = 8;
+
+    protected override void Reset()
+    {
+        TagData = new NfcDeviceRecord();
+    }
+
+    protected override void ParseHeader(byte[] receivedData)
+    {
+        TagData.ReadStatus = receivedData[CRC_START_LOC];
+        TagData.WriteStatus = receivedData[HEADER_START_LOC];
+        TagData.LockStatus = receivedData[TAGTYPE_START_LOC];
+        TagData.ErrorCode = receivedData[ResourceAccess.GetInt(1)];
+    }
+
+    protected override void deserializeOrCreateMbs(byte[] receivedData)
+    {
+        // Version 1 keeps no dirty bytes of its own.
+    }
+
+    protected override byte[] crcsToBeChecked(byte[] receivedData)
+    {
+        return receivedData.Take(DIRTY_BYTES_HEADER_START).Concat(receivedData.Skip(DIRTY_BYTES_HEADER_END)).ToArray();
+    }
+
+    /// <summary>
+    /// Returns the header and the memory bank entries in order; entries read through indirection
+    /// follow the trimmed sector 1, and the pointer entries are left out.
+    /// </summary>
+    protected override byte[] ReadSectorOneData(byte[] receivedData, int maxNumberOfSector1Mbs)
+    {
+        int tableLength = MEMORYBANK_TABLE_START + TagData.ErrorCode * SectorSize;
+        int sectorOneMbs = TagData.ErrorCode > maxNumberOfSector1Mbs ? maxNumberOfSector1Mbs - 1 : TagData.ErrorCode;
+        var data = receivedData.Take(MEMORYBANK_TABLE_START + sectorOneMbs * SectorSize).ToList();
+
+        for (int offset = MO_DIRTY_BYTES_SECTOR_1_START; data.Count < tableLength && offset + SectorSize <= receivedData.Length; offset += SectorSize)
+        {
+            if (receivedData[offset] != ResourceAccess.GetInt(0))
+            {
+                data.AddRange(receivedData.Skip(offset).Take(SectorSize));
+            }
+        }
+        return data.ToArray();
+    }
+
+    protected override void StoreData(byte[] receivedData)
+    {
+        for (int i = 0; i < TagData.ErrorCode; i++)
+        {
+            int offset = MEMORYBANK_TABLE_START + i * SectorSize;
+            ushort id = (ushort)(receivedData[offset] << 8 | receivedData[offset + 1]);
+            TagData.AddMemoryBank(id, CreateMemoryBank(receivedData, offset, i));
+        }
+    }
+
+    /// <summary>
+    /// Creates the memory bank of one table entry.
+    /// </summary>
+    protected virtual MemoryBank CreateMemoryBank(byte[] receivedData, int offset, int entryNumber)
+    {
+        return new MemoryBank
+        {
+            Size = receivedData[offset + 2] << 8 | receivedData[offset + 3],
+            ReadOffset = receivedData[offset + 4],
+            WriteOffset = receivedData[offset + 5],
+            Capacity = entryNumber,
+            Index = entryNumber
+        };
+    }
+
+    protected override NfcMemoryBankBase CreateResult(NfcAdapter adapter)
+    {
+        return new BankFilterV1Command(adapter, (NfcDeviceRecord)TagData);
+    }
+}
