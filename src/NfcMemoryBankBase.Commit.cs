@@ -9,9 +9,9 @@ internal abstract partial class NfcMemoryBankBase
     /// </summary>
     /// <param name="allWritableMemoryBanks">All memory banks that may be written; when every one of them was written, all bits are set.</param>
     /// <param name="memoryBankIds">The memory banks whose bits change.</param>
-    /// <param name="beforeWrite">True clears the bits before the banks are written, false sets them after writing.</param>
+    /// <param name="writeCommit">False clears the bits before the banks are written, true sets them after writing.</param>
     /// <returns>Success, or Failed when a memory bank is unknown.</returns>
-    private CommunicationResult CommitMemoryBanks(List<ushort> allWritableMemoryBanks, List<ushort> memoryBankIds, bool beforeWrite)
+    private CommunicationResult CommitMemoryBanks(List<ushort> allWritableMemoryBanks, List<ushort> memoryBankIds, bool writeCommit)
     {
         List<int> indices;
         var result = FindBankIndices(memoryBankIds, out indices);
@@ -24,13 +24,13 @@ internal abstract partial class NfcMemoryBankBase
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(7), null);
         }
 
-        if (!beforeWrite && allWritableMemoryBanks.All(memoryBankIds.Contains))
+        if (writeCommit && allWritableMemoryBanks.All(memoryBankIds.Contains))
         {
             SetAllDirtyBits(true);
         }
         else
         {
-            SetDirtyBits(indices, !beforeWrite);
+            SetDirtyBits(indices, writeCommit);
         }
         UpdateParityBit();
 
