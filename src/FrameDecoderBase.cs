@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using NfcCommunication;
 
@@ -9,6 +8,8 @@ internal class FrameDecoderBase : TagMemoryReader
 {
     /// <summary> Address of the first memory bank entry in sector 1 </summary>
     protected const int MEMORYBANK_TABLE_START = 10;
+    /// <summary> Address of the amount of memory banks </summary>
+    private const int MEMORYBANK_COUNT_LOC = 3;
     /// <summary> First address of the dirty bytes that the checksum leaves out </summary>
     private const int DIRTY_BYTES_HEADER_START = 4;
     /// <summary> First address after the dirty bytes that the checksum leaves out </summary>
@@ -24,7 +25,7 @@ internal class FrameDecoderBase : TagMemoryReader
         TagData.ReadStatus = receivedData[CRC_START_LOC];
         TagData.WriteStatus = receivedData[HEADER_START_LOC];
         TagData.LockStatus = receivedData[TAGTYPE_START_LOC];
-        TagData.ErrorCode = receivedData[ResourceAccess.GetInt(1)];
+        TagData.ErrorCode = receivedData[MEMORYBANK_COUNT_LOC];
     }
 
     protected override void deserializeOrCreateMbs(byte[] receivedData)

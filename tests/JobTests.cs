@@ -126,7 +126,7 @@ public class JobTests
         Assert.Equal(MemorybankType.Multi1, device.MemorybankType);
         Assert.True(device.SupportsSubMemoryBanks);
 
-        tag.Memory[TagFile.DirtyBits + 3] = 0xFE;
+        tag.Memory[TagFile.DirtyBits + 2] = 0xFE;
         tag.Memory[TagFile.DirtyBits] = 0x7F;
         tag.Save();
         var failed = Assert.IsType<InitializeFinalizeStatusEventArgs>(Initialize(module, device, ReadWriteStatus.Write));

@@ -71,13 +71,13 @@ public class RuleTests
         manager.SaveWritableMemoryBanks(writable);
 
         Assert.Equal(ResultValue.Success, manager.SetMultiOneDirtyBits(Node, new List<ushort> { 0x1000, 0x1002 }).Result);
-        Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFF, 0xFA }, TagFile.Saved().Skip(TagFile.DirtyBits).Take(4));
+        Assert.Equal(new byte[] { 0xFF, 0xFF, 0xFA, 0xFF }, TagFile.Saved().Skip(TagFile.DirtyBits).Take(4));
         Assert.False(manager.ValidateMultiOneDirtyBytes(Node, out var dirty));
         Assert.Equal(new ushort[] { 0x1000, 0x1002 }, dirty.OrderBy(i => i));
 
         manager.WriteMemoryBank(Node, 0x1002, 5, new byte[] { 1 });
         manager.UnsetMultiOneDirtyBits(Node);
-        Assert.Equal(new byte[] { 0x7F, 0xFF, 0xFF, 0xFE }, TagFile.Saved().Skip(TagFile.DirtyBits).Take(4));
+        Assert.Equal(new byte[] { 0x7F, 0xFF, 0xFE, 0xFF }, TagFile.Saved().Skip(TagFile.DirtyBits).Take(4));
 
         manager.WriteMemoryBank(Node, 0x1000, 5, new byte[] { 1 });
         manager.WriteMemoryBank(Node, 0x1001, 5, new byte[] { 1 });

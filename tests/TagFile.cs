@@ -8,7 +8,7 @@ using NfcCommunication.NfcInterop;
 
 /// <summary>
 /// Writes a simulation file with three readers and a tag of the given header version; bank i starts at
-/// 256 + 64 i and its data bytes count up from i. Tables longer than sector 1 go on in two chunks at 40 and 80.
+/// 256 + 64 i, its data bytes count up from i and its version 5 dirty bit is i + 8. Tables longer than sector 1 go on in two chunks at 40 and 80.
 /// </summary>
 internal sealed class TagFile
 {
@@ -22,7 +22,7 @@ internal sealed class TagFile
     {
         Version = version;
         int size = version == 5 ? 7 : 6, max = version == 5 ? 16 : 19;
-        var entries = banks.Select((b, i) => Entry(size, b.Id >> 8, b.Id & 0xFF, (DataStart + Slot * i) >> 8, (DataStart + Slot * i) & 0xFF, b.Last, b.Version, i)).ToList();
+        var entries = banks.Select((b, i) => Entry(size, b.Id >> 8, b.Id & 0xFF, (DataStart + Slot * i) >> 8, (DataStart + Slot * i) & 0xFF, b.Last, b.Version, i + 8)).ToList();
         for (int i = 0; i < Memory.Length - DataStart; i++) Memory[DataStart + i] = (byte)(i / Slot + i % Slot);
         Memory[Sector1 + 1] = (byte)version;
         Memory[Sector1 + 3] = (byte)banks.Length;
