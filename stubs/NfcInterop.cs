@@ -79,13 +79,13 @@ namespace NfcCommunication.NfcInterop
 
         public static int NfcCheckConnection() => ReaderAttached(Simulation.Load()) ? 1 : 0;
 
-        public static int NfcFoundCard() => TagInField() == null ? 0 : 1;
+        public static int NfcFoundCard() => TagInField(Simulation.Load()) == null ? 0 : 1;
 
         public static int NfcLocked() => NfcFoundCard();
 
         public static byte ReadDeviceUid(StringBuilder uid, out int length)
         {
-            var tag = TagInField();
+            var tag = TagInField(Simulation.Load());
             uid.Append(tag?.Uid);
             length = uid.Length;
             return (byte)(tag == null ? 0 : 1);
@@ -105,7 +105,7 @@ namespace NfcCommunication.NfcInterop
 
         public static int ReadTag(int block, StringBuilder data)
         {
-            var tag = TagInField();
+            var tag = TagInField(Simulation.Load());
             if (tag == null) return (int)NfcResult.CommunicationError;
             if (block < 0 || (block + 1) * BYTES_PER_BLOCK > tag.Memory.Length) return (int)NfcResult.DataError;
             data.Append(Convert.ToHexString(tag.Memory, block * BYTES_PER_BLOCK, BYTES_PER_BLOCK));
@@ -115,7 +115,7 @@ namespace NfcCommunication.NfcInterop
         public static int WriteTag(int block, string hexData)
         {
             var simulation = Simulation.Load();
-            var tag = ReaderAttached(simulation) ? simulation.Tag : null;
+            var tag = TagInField(simulation);
             if (tag == null) return (int)NfcResult.CommunicationError;
             var bytes = Convert.FromHexString(hexData);
             if (block < 0 || bytes.Length != BYTES_PER_BLOCK || (block + 1) * BYTES_PER_BLOCK > tag.Memory.Length) return (int)NfcResult.DataError;
@@ -127,11 +127,7 @@ namespace NfcCommunication.NfcInterop
         private static bool ReaderAttached(Simulation simulation) =>
             simulation.Readers.Any(r => r.UniqueId == _readerUniqueId && r.ReaderName == _readerName);
 
-        private static SimulatedTag TagInField()
-        {
-            var simulation = Simulation.Load();
-            return ReaderAttached(simulation) ? simulation.Tag : null;
-        }
+        private static SimulatedTag TagInField(Simulation simulation) => ReaderAttached(simulation) ? simulation.Tag : null;
     }
 
     internal class SimulatedTag
