@@ -96,12 +96,12 @@ internal static class NfcExtensions
         int numberOfBlocksToRead = 1;
 
         // Worked numbers with 4-byte blocks: index 0 with 4 bytes gives 1 block. Index 3 with 2
-        // bytes gives 1 + 5/4 = 2. Index 0 with 8 bytes gives 1 + 8/4 = 3, which is one more than
-        // the data spans. A zero byte count still gives 1.
+        // bytes gives 1 + 4/4 = 2. Index 0 with 8 bytes gives 1 + 7/4 = 2, the blocks the data
+        // spans. A zero byte count still gives 1.
         if (byteIndexInBlock + numberOfBytes > BYTES_PER_RF_BLOCK)
         {
             // If the byte index was not on a block boundary, then you will need to read one more block
-            numberOfBlocksToRead += (numberOfBytes + byteIndexInBlock) / BYTES_PER_RF_BLOCK;
+            numberOfBlocksToRead += (numberOfBytes + byteIndexInBlock - 1) / BYTES_PER_RF_BLOCK;
         }
         return numberOfBlocksToRead;
     }

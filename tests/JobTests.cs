@@ -125,6 +125,10 @@ public class JobTests
         Assert.True(Initialize(module, device, ReadWriteStatus.Write).Result);
         Assert.Equal(MemorybankType.Multi1, device.MemorybankType);
         Assert.True(device.SupportsSubMemoryBanks);
+        int raised = 0;
+        ((ICommInitialization)module).CommInitializationDone += (s, e) => raised++;
+        Assert.True(Initialize(module, device, ReadWriteStatus.Write).Result);
+        Assert.Equal(1, raised);
 
         tag.Memory[TagFile.DirtyBits + 2] = 0xFE;
         tag.Memory[TagFile.DirtyBits] = 0x7F;
@@ -166,6 +170,10 @@ public class JobTests
         Assert.Equal(Result.Success, message.Result);
         Assert.Equal(tag.Memory.Skip(TagFile.DataStart + TagFile.Slot).Take(8), message.Data);
         Assert.Contains("message", _events);
+
+        var last = Send(module, device, CommunicationMessageType.Read, 0x0100, 5, 62);
+        Assert.Equal(Result.Success, last.Result);
+        Assert.Equal(tag.Memory.TakeLast(62), last.Data);
     }
 
     [Fact]

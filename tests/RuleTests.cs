@@ -153,7 +153,7 @@ public class RuleTests
     [Theory]
     [InlineData(10, 2, 2, 2, 1)]
     [InlineData(3, 0, 3, 2, 2)]
-    [InlineData(8, 2, 0, 8, 3)]
+    [InlineData(8, 2, 0, 8, 2)]
     [InlineData(4, 1, 0, 0, 1)]
     public void SplitsAddressesIntoBlocks(int address, int block, int index, int bytes, int blocks)
     {

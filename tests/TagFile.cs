@@ -8,19 +8,20 @@ using NfcCommunication.NfcInterop;
 
 /// <summary>
 /// Writes a simulation file with three readers and a tag of the given header version; bank i starts at
-/// 256 + 64 i, its data bytes count up from i and its version 5 dirty bit is i + 8. Tables longer than sector 1 go on in two chunks at 40 and 80.
+/// 256 + 64 i, the last one ends the tag, its data bytes count up from i and its version 5 dirty bit is i + 8. Tables longer than sector 1 go on in two chunks at 40 and 80.
 /// </summary>
 internal sealed class TagFile
 {
     internal const string Lcn = NfcMessageStrings.ZentevikLCN9630HardwareName;
     internal const int Sector1 = 128, DirtyBits = Sector1 + 124, DataStart = 256, Slot = 64;
     internal static readonly string Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "nfc-tests.sim");
-    internal readonly byte[] Memory = new byte[DataStart + 24 * Slot];
+    internal readonly byte[] Memory;
     internal readonly int Version;
 
     internal TagFile(int version, params (ushort Id, byte Last, byte Version)[] banks)
     {
         Version = version;
+        Memory = new byte[DataStart + banks.Length * Slot];
         int size = version == 5 ? 7 : 6, max = version == 5 ? 16 : 19;
         var entries = banks.Select((b, i) => Entry(size, b.Id >> 8, b.Id & 0xFF, (DataStart + Slot * i) >> 8, (DataStart + Slot * i) & 0xFF, b.Last, b.Version, i + 8)).ToList();
         for (int i = 0; i < Memory.Length - DataStart; i++) Memory[DataStart + i] = (byte)(i / Slot + i % Slot);

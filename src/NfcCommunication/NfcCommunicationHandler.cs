@@ -169,11 +169,10 @@ namespace NfcCommunication
 			_useSupportedReadersOnly = useSupportedReadersOnly;
 
 			_discover = discover;
-			// Subscribing only after _discover is assigned avoids a null reference; Dispose
-			// removes the same handlers.
-			SubscribeToEvents();
-
 			_memoryManager = memoryManager;
+			// Subscribing only after _discover and _memoryManager are assigned avoids a null
+			// reference; Dispose removes the same handlers.
+			SubscribeToEvents();
 
 			// The property has only a getter, so it can be set only in the constructor.
 			SniffingAvailable = false;
@@ -184,13 +183,14 @@ namespace NfcCommunication
 		}
 
 		/// <summary>
-		/// Subscribes to the events of the discover service.
+		/// Subscribes to the events of the discover service and the memory manager.
 		/// </summary>
 		private void SubscribeToEvents()
 		{
 			// Completion of the discover service is forwarded to the public events.
 			_discover.DiscoverCompleted += OnDiscoverAfterDiscoveryDone;
 			_discover.IdentifyCompleted += OnDiscoverAfterIdentifyDone;
+			_memoryManager.ReadOwpCapabilitiesDone += InitializeCommunication;
 		}
 
 		/// <summary>
@@ -200,6 +200,7 @@ namespace NfcCommunication
 		{
 			_discover.DiscoverCompleted -= OnDiscoverAfterDiscoveryDone;
 			_discover.IdentifyCompleted -= OnDiscoverAfterIdentifyDone;
+			_memoryManager.ReadOwpCapabilitiesDone -= InitializeCommunication;
 		}
 
 		#endregion
@@ -848,10 +849,6 @@ namespace NfcCommunication
                 return;
             }
             
-			// A handler is added on every call without being removed, so repeated initializations
-			// raise CommInitializationDone several times.
-			_memoryManager.ReadOwpCapabilitiesDone += InitializeCommunication;
-
 			_memoryManager.ReadOwpCapabilities(node, status);
 		}
 
