@@ -148,10 +148,14 @@ public class JobTests
         var device = Discover(module);
 
         var initialization = Task.Run(() => Initialize(module, device));
-        await Task.Delay(200);
-        ((ICommInitialization)module).AbortInitialization();
+        // Polling clears the flag when it starts, so the abort is repeated until it ends.
+        for (int waited = 0; !initialization.IsCompleted && waited < 2000; waited += 50)
+        {
+            ((ICommInitialization)module).AbortInitialization();
+            await Task.Delay(50);
+        }
 
-        Assert.Same(initialization, await Task.WhenAny(initialization, Task.Delay(2000)));
+        Assert.True(initialization.IsCompleted);
         var done = await initialization;
         Assert.False(done.Result);
         Assert.True(done.Cancelled);
