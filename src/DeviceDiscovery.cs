@@ -28,6 +28,7 @@ internal class DeviceDiscovery : DiscoverService
         // The tree is emptied before the type check, so a node of the wrong type is left without
         // children when the exception is thrown.
         rootNode.ClearNodes();
+        _device = null;
         if ((int)rootNode.Type != ResourceAccess.GetInt(11))
         {
             throw new ArgumentException(Strings.ResourceMessage13);

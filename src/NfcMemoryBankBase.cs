@@ -134,7 +134,7 @@ internal abstract partial class NfcMemoryBankBase
         // the other banks, so the size check on the header uses a shorter list of addresses.
         if (memoryBankId == ResourceAccess.GetInt(34))
         {
-            if (addr == 0 || addr == ResourceAccess.GetInt(9))
+            if (addr == 0 || addr == ResourceAccess.GetInt(7) || addr == ResourceAccess.GetInt(9))
             {
                 // Header addresses can only be read one byte at a time. A longer request is
                 // refused.
@@ -169,8 +169,8 @@ internal abstract partial class NfcMemoryBankBase
         {
             if (IsSpecialAddress(addr, ResourceAccess.GetInt(7) != 0))
             {
-                // A DALI special address is answered from the cache only for a single-byte read.
-                // Longer reads fall through to the tag read.
+                // A DALI special address is answered from the cache; longer reads were refused
+                // above.
                 if (numberOfBytes == ResourceAccess.GetInt(7))
                 {
                     return ReadDaliSpecialMemoryBank(addr, memoryBank);

@@ -98,8 +98,9 @@ internal class NfcMemoryBankManager : INfcMemoryManager
 
     public void ReadOwpCapabilities(NetworkNode node, ReadWriteStatus status)
     {
-        // The handler's status events are forwarded to subscribers of this class; each call adds
-        // the subscription again.
+        // The handler's status events are forwarded to subscribers of this class; the earlier
+        // subscription is removed first, so each call adds it only once.
+        _nfcMemoryBankHandler.StatusChanged -= ReadOwpCapabilitiesDone;
         _nfcMemoryBankHandler.StatusChanged += ReadOwpCapabilitiesDone;
         _nfcMemoryBankHandler.HandleNodeStatus(node, status);
     }
@@ -451,7 +452,8 @@ internal class NfcMemoryBankManager : INfcMemoryManager
         if (memoryBankId == ResourceAccess.GetInt(0))
         {
             int memoryBankOffset = (numberOfMemoryBanks - 1) * bytePerMemorybank;
-            indirectionAddress = receivedData[memoryBankOffset + MEMORYBANK_INDIRECTION_ADDRESS_OFFSET];
+            indirectionAddress = receivedData[memoryBankOffset + MEMORYBANK_INDIRECTION_ADDRESS_OFFSET] << 8 |
+                                 receivedData[memoryBankOffset + MEMORYBANK_INDIRECTION_ADDRESS_OFFSET + 1];
             bytesToRead = receivedData[memoryBankOffset + MEMORYBANK_INDIRECTION_BYTES_TO_READ_OFFSET];
             return true;
         }
@@ -526,9 +528,9 @@ internal class NfcMemoryBankManager : INfcMemoryManager
 
         int memorybankIndirectionBytesToRead = buffer[indirectionBytesToReadAddr];
 
-        // Indirection is only followed when the adapter reports a maximum read block amount of
-        // zero; any other value abandons the layout read.
-        if (_adapter.GetMaxReadBlockBytesAmount() != 0)
+        // Indirection is only followed when the adapter reports a maximum read block amount
+        // above zero; zero abandons the layout read.
+        if (_adapter.GetMaxReadBlockBytesAmount() == 0)
         {
             return false;
         }

@@ -263,5 +263,10 @@ public class JobTests
         Assert.Equal((2, 16), (major, minor));
         Assert.Equal(ResultValue.Success, memory.WriteMemoryBank(device, 0x6437, 40, new byte[] { 9 }).Result);
         Assert.Equal(new byte[] { 9, tag.Memory[TagFile.DataStart + 36] }, memory.ReadMemoryBank(device, 0x6437, 40, 2).Data);
+        int raised = 0;
+        memory.ReadOwpCapabilitiesDone += (s, e) => raised++;
+        memory.ReadOwpCapabilities(device, ReadWriteStatus.Read);
+        memory.ReadOwpCapabilities(device, ReadWriteStatus.Read);
+        Assert.Equal(2, raised);
     }
 }

@@ -49,14 +49,14 @@ public class RuleTests
     [Theory]
     [InlineData(5, 3, 0, 1)]
     [InlineData(1, 20, 0, 0)]
-    [InlineData(4, 20, 1, 0)]
+    [InlineData(4, 20, 0, 0)]
     [InlineData(6, 3, 0, 0)]
     [InlineData(0, 3, 0, 0)]
     public void RefusesBadChecksumsVersionsAndTablesRunningPastTheData(int version, int count, int readableLength, int checksumError)
     {
         var tag = Numbered(version, count);
+        tag.Memory[TagFile.Sector1] += (byte)(readableLength - tag.Memory[TagFile.Sector1 + 8] + checksumError);
         tag.Memory[TagFile.Sector1 + 8] = (byte)readableLength;
-        tag.Memory[TagFile.Sector1] += (byte)(readableLength + checksumError);
 
         Open(tag, out var read);
 

@@ -8,7 +8,7 @@ using NfcCommunication.NfcInterop;
 
 /// <summary>
 /// Writes a simulation file with three readers and a tag of the given header version; bank i starts at
-/// 256 + 64 i, the last one ends the tag, its data bytes count up from i and its version 5 dirty bit is i + 8. Tables longer than sector 1 go on in two chunks at 40 and 80.
+/// 256 + 64 i, the last one ends the tag, its data bytes count up from i and its version 5 dirty bit is i + 8. Versions 4 and 5 give a readable length of 64; tables longer than sector 1 go on in two chunks at 40 and 80.
 /// </summary>
 internal sealed class TagFile
 {
@@ -27,12 +27,13 @@ internal sealed class TagFile
         for (int i = 0; i < Memory.Length - DataStart; i++) Memory[DataStart + i] = (byte)(i / Slot + i % Slot);
         Memory[Sector1 + 1] = (byte)version;
         Memory[Sector1 + 3] = (byte)banks.Length;
+        if (version >= 4) Memory[Sector1 + 8] = Slot;
         var table = entries;
         if (banks.Length > max && version >= 4)
         {
             int rest = banks.Length - max;
             table = entries.Take(max - 1).Append(Entry(size, 0xFE, 0, 0, 40, 2 * size + 3, 0, 0)).ToList();
-            Put(40, entries[max - 1].Concat(Entry(size, 0xFE, 0, 80, 0, rest * size + 3, 0, 0)));
+            Put(40, entries[max - 1].Concat(Entry(size, 0xFE, 0, 0, 80, rest * size + 3, 0, 0)));
             Put(80, entries.Skip(max).SelectMany(e => e));
         }
         Put(Sector1 + 10, table.Take(max).SelectMany(e => e));
