@@ -26,14 +26,14 @@ sealed class BankFilterV1Command : NfcMemoryBankBase {
     }
 
     /// <summary>
-    /// Collects each known bank's Capacity as its position; unknown IDs are skipped silently.
+    /// Collects each known bank's EntryNumber as its position; unknown IDs are skipped silently.
     /// </summary>
     internal override NfcCommunication.CommunicationResult FindBankIndices(IEnumerable<ushort> memoryBankIds, out List<int> indices) {
         indices = new List<int>();
         foreach (var memoryBankId in memoryBankIds) {
             MemoryBank memoryBank;
             if (this._nfcDataStructureV1.TryGetMemoryBank(memoryBankId, out memoryBank)) {
-                indices.Add(memoryBank.Capacity);
+                indices.Add(memoryBank.EntryNumber);
             }
         }
         return new NfcCommunication.CommunicationResult((NfcCommunication.ResultValue)ResourceAccess.GetInt(6), null);

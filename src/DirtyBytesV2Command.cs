@@ -22,7 +22,7 @@ class DirtyBytesV2Command : CapabilitiesCommunicator
     #region Internal Members
 
     /// <summary>
-    /// Sets one bit per requested bank in Data, writes the whole array, then replaces it with a
+    /// Sets one bit per requested bank in DirtyBytes, writes the whole array, then replaces it with a
     /// fresh array.
     /// </summary>
     internal override NfcCommunication.CommunicationResult ReadBankContents(List<ushort> memoryBankIds) {
@@ -59,21 +59,21 @@ class DirtyBytesV2Command : CapabilitiesCommunicator
             var shiftIndex = memoryBankIndex % ResourceAccess.GetInt(2);
 
             // Bits accumulate across requests until a successful write resets the array.
-            this._nfcDataStructureV2.Data[bitIndex] |= (byte)(ResourceAccess.GetInt(7) << (shiftIndex & ResourceAccess.GetInt(37)));
+            this._nfcDataStructureV2.DirtyBytes[bitIndex] |= (byte)(ResourceAccess.GetInt(7) << (shiftIndex & ResourceAccess.GetInt(37)));
         }
 
-        result = WriteDirtyBytes(this._nfcDataStructureV2.Data);
+        result = WriteDirtyBytes(this._nfcDataStructureV2.DirtyBytes);
         if (result.Result != NfcCommunication.ResultValue.Success) {
             return result;
         }
         // Flags are cleared only after the device accepted them; on failure they stay set for the
         // next call.
-        this._nfcDataStructureV2.Data = new byte[ResourceAccess.GetInt(5)];
+        this._nfcDataStructureV2.DirtyBytes = new byte[ResourceAccess.GetInt(5)];
         return result;
     }
 
     /// <summary>
-    /// Uses Capacity as the position and skips unknown IDs; the caller detects skips by comparing
+    /// Uses EntryNumber as the position and skips unknown IDs; the caller detects skips by comparing
     /// counts.
     /// </summary>
     internal override NfcCommunication.CommunicationResult FindBankIndices(IEnumerable<ushort> memoryBankIds, out List<int> indices) {
@@ -81,7 +81,7 @@ class DirtyBytesV2Command : CapabilitiesCommunicator
         foreach (var memoryBankId in memoryBankIds) {
             MemoryBank memoryBank;
             if (this._nfcDataStructureV2.TryGetMemoryBank(memoryBankId, out memoryBank)) {
-                indices.Add(memoryBank.Capacity);
+                indices.Add(memoryBank.EntryNumber);
             }
         }
         return new NfcCommunication.CommunicationResult((NfcCommunication.ResultValue)ResourceAccess.GetInt(6), null);

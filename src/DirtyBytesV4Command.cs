@@ -21,7 +21,7 @@ class DirtyBytesV4Command : CapabilitiesCommunicator
     #region Internal Members
 
     /// <summary>
-    /// Same flow as the V2 command, but acts on Contents and takes positions from each bank's
+    /// Same flow as the V2 command, but acts on DirtyBytes and takes positions from each bank's
     /// Index.
     /// </summary>
     internal override NfcCommunication.CommunicationResult ReadBankContents(List<ushort> memoryBankIds) {
@@ -54,15 +54,15 @@ class DirtyBytesV4Command : CapabilitiesCommunicator
 
             // The shift is masked with resource 37 so it never exceeds the range that value
             // permits.
-            this._nfcDataStructureV4.Contents[bitIndex] |= (byte)(ResourceAccess.GetInt(7) << (shiftIndex & ResourceAccess.GetInt(37)));
+            this._nfcDataStructureV4.DirtyBytes[bitIndex] |= (byte)(ResourceAccess.GetInt(7) << (shiftIndex & ResourceAccess.GetInt(37)));
         }
 
-        result = this.WriteDirtyBytes(this._nfcDataStructureV4.Contents);
+        result = this.WriteDirtyBytes(this._nfcDataStructureV4.DirtyBytes);
         if (result.Result != NfcCommunication.ResultValue.Success) {
             return result;
         }
         // Reset happens only after a successful write so failed requests keep their flags.
-        this._nfcDataStructureV4.Contents = new byte[ResourceAccess.GetInt(5)];
+        this._nfcDataStructureV4.DirtyBytes = new byte[ResourceAccess.GetInt(5)];
         return result;
     }
 

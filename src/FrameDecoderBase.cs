@@ -22,10 +22,10 @@ internal class FrameDecoderBase : TagMemoryReader
 
     protected override void ParseHeader(byte[] receivedData)
     {
-        TagData.ReadStatus = receivedData[CRC_START_LOC];
-        TagData.WriteStatus = receivedData[HEADER_START_LOC];
-        TagData.LockStatus = receivedData[TAGTYPE_START_LOC];
-        TagData.ErrorCode = receivedData[MEMORYBANK_COUNT_LOC];
+        TagData.Checksum = receivedData[CRC_START_LOC];
+        TagData.HeaderVersion = receivedData[HEADER_START_LOC];
+        TagData.TagType = receivedData[TAGTYPE_START_LOC];
+        TagData.MemoryBankCount = receivedData[MEMORYBANK_COUNT_LOC];
     }
 
     protected override void deserializeOrCreateMbs(byte[] receivedData)
@@ -44,15 +44,15 @@ internal class FrameDecoderBase : TagMemoryReader
     /// </summary>
     protected override byte[] ReadSectorOneData(byte[] receivedData, int maxNumberOfSector1Mbs)
     {
-        int tableLength = MEMORYBANK_TABLE_START + TagData.ErrorCode * SectorSize;
-        int sectorOneMbs = TagData.ErrorCode > maxNumberOfSector1Mbs ? maxNumberOfSector1Mbs - 1 : TagData.ErrorCode;
-        var data = receivedData.Take(MEMORYBANK_TABLE_START + sectorOneMbs * SectorSize).ToList();
+        int tableLength = MEMORYBANK_TABLE_START + TagData.MemoryBankCount * MemoryBankEntryLength;
+        int sectorOneMbs = TagData.MemoryBankCount > maxNumberOfSector1Mbs ? maxNumberOfSector1Mbs - 1 : TagData.MemoryBankCount;
+        var data = receivedData.Take(MEMORYBANK_TABLE_START + sectorOneMbs * MemoryBankEntryLength).ToList();
 
-        for (int offset = MO_DIRTY_BYTES_SECTOR_1_START; data.Count < tableLength && offset + SectorSize <= receivedData.Length; offset += SectorSize)
+        for (int offset = MO_DIRTY_BYTES_SECTOR_1_START; data.Count < tableLength && offset + MemoryBankEntryLength <= receivedData.Length; offset += MemoryBankEntryLength)
         {
             if (receivedData[offset] != ResourceAccess.GetInt(0))
             {
-                data.AddRange(receivedData.Skip(offset).Take(SectorSize));
+                data.AddRange(receivedData.Skip(offset).Take(MemoryBankEntryLength));
             }
         }
         return data.ToArray();
@@ -60,9 +60,9 @@ internal class FrameDecoderBase : TagMemoryReader
 
     protected override void StoreData(byte[] receivedData)
     {
-        for (int i = 0; i < TagData.ErrorCode; i++)
+        for (int i = 0; i < TagData.MemoryBankCount; i++)
         {
-            int offset = MEMORYBANK_TABLE_START + i * SectorSize;
+            int offset = MEMORYBANK_TABLE_START + i * MemoryBankEntryLength;
             ushort id = (ushort)(receivedData[offset] << 8 | receivedData[offset + 1]);
             TagData.AddMemoryBank(id, CreateMemoryBank(receivedData, offset, i));
         }
@@ -75,10 +75,10 @@ internal class FrameDecoderBase : TagMemoryReader
     {
         return new MemoryBank
         {
-            Size = receivedData[offset + 2] << 8 | receivedData[offset + 3],
-            ReadOffset = receivedData[offset + 4],
-            WriteOffset = receivedData[offset + 5],
-            Capacity = entryNumber,
+            StartAddress = receivedData[offset + 2] << 8 | receivedData[offset + 3],
+            LastAddress = receivedData[offset + 4],
+            Version = receivedData[offset + 5],
+            EntryNumber = entryNumber,
             Index = entryNumber
         };
     }

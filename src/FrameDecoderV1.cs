@@ -10,7 +10,7 @@ internal class FrameDecoderV1 : FrameDecoderBase
 
     protected override void deserializeOrCreateMbs(byte[] receivedData)
     {
-        ((DataDeviceRecord)TagData).Data = new byte[MO_DIRTY_BYTES_LENGTH_SECTOR_1];
+        ((DataDeviceRecord)TagData).DirtyBytes = new byte[MO_DIRTY_BYTES_LENGTH_SECTOR_1];
     }
 
     protected override NfcMemoryBankBase CreateResult(NfcAdapter adapter)

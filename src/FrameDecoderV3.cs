@@ -10,7 +10,7 @@ internal class FrameDecoderV3 : FrameDecoderBase
 
     protected override void deserializeOrCreateMbs(byte[] receivedData)
     {
-        ((PayloadRecord)TagData).Contents = new byte[MO_DIRTY_BYTES_LENGTH_SECTOR_1];
+        ((PayloadRecord)TagData).DirtyBytes = new byte[MO_DIRTY_BYTES_LENGTH_SECTOR_1];
     }
 
     protected override NfcMemoryBankBase CreateResult(NfcAdapter adapter)

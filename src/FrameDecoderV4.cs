@@ -10,7 +10,7 @@ internal class FrameDecoderV4 : FrameDecoderV3
 
     internal FrameDecoderV4()
     {
-        SectorSize = BYTES_PER_MEMORYBANK_V5;
+        MemoryBankEntryLength = BYTES_PER_MEMORYBANK_V5;
     }
 
     protected override void Reset()

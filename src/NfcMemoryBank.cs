@@ -7,15 +7,15 @@ using System.Linq;
 /// </summary>
 internal abstract class MemoryBankRegistry
 {
-	internal byte ReadStatus { get; set; }
+	internal byte Checksum { get; set; }
 
-	internal byte WriteStatus { get; set; }
+	internal byte HeaderVersion { get; set; }
 
-	internal byte LockStatus { get; set; }
+	internal byte TagType { get; set; }
 
-	internal byte ErrorCode { get; set; }
+	internal byte MemoryBankCount { get; set; }
 
-	internal byte[] Payload { get; set; }
+	internal byte[] MultiOneDirtyBytes { get; set; }
 
 	private readonly Dictionary<ushort, MemoryBank> _memoryBanks = new Dictionary<ushort, MemoryBank>();
 
@@ -61,7 +61,7 @@ internal class NfcDeviceRecord : MemoryBankRegistry
 
 internal class DataDeviceRecord : NfcDeviceRecord
 {
-	internal byte[] Data { get; set; }
+	internal byte[] DirtyBytes { get; set; }
 }
 
 internal class ExtendedDataDeviceRecord : DataDeviceRecord
@@ -71,7 +71,7 @@ internal class ExtendedDataDeviceRecord : DataDeviceRecord
 
 internal class PayloadRecord : MemoryBankRegistry
 {
-	internal byte[] Contents { get; set; }
+	internal byte[] DirtyBytes { get; set; }
 
 	internal int Length { get; set; }
 
@@ -85,13 +85,13 @@ internal class ExtendedPayloadRecord : PayloadRecord
 
 internal class MemoryBank
 {
-	internal int Size { get; set; }
+	internal int StartAddress { get; set; }
 
-	internal byte ReadOffset { get; set; }
+	internal byte LastAddress { get; set; }
 
-	internal byte WriteOffset { get; set; }
+	internal byte Version { get; set; }
 
-	internal int Capacity { get; set; }
+	internal int EntryNumber { get; set; }
 
 	internal byte? ReadCount { get; set; }
 

@@ -177,18 +177,18 @@ internal abstract partial class NfcMemoryBankBase
                 }
             }
         }
-        // Addresses past ReadOffset are refused, so a read starts at or before ReadOffset. The
+        // Addresses past LastAddress are refused, so a read starts at or before LastAddress. The
         // byte count is not checked against it.
-        if (memoryBank.ReadOffset < addr)
+        if (memoryBank.LastAddress < addr)
         {
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(8), new byte[numberOfBytes]);
         }
 
-        // The tag offset is the bank's Size plus the address taken relative to the header. For
-        // example, Size 16 and address 5 with BaseAddress 3 give byte 18 on the tag.
+        // The tag offset is the bank's StartAddress plus the address taken relative to the header. For
+        // example, StartAddress 16 and address 5 with BaseAddress 3 give byte 18 on the tag.
         byte increment = GetBankOffset(addr, memoryBankId == ResourceAccess.GetInt(34));
 
-        int datastart = memoryBank.Size;
+        int datastart = memoryBank.StartAddress;
         datastart += increment;
 
         int blockOffset;
@@ -252,7 +252,7 @@ internal abstract partial class NfcMemoryBankBase
 
         byte increment = GetBankOffset(addr, memoryBankId == ResourceAccess.GetInt(34));
 
-        int datastart = memoryBank.Size;
+        int datastart = memoryBank.StartAddress;
         datastart += increment;
 
         int blockOffset;
@@ -341,7 +341,7 @@ internal abstract partial class NfcMemoryBankBase
         }
         else if (!validDirtyBytes.Item1)
         {
-            invalidMemorybankIds = GetDirtyMemoryBankIds(_nfcDataStructure.Payload);
+            invalidMemorybankIds = GetDirtyMemoryBankIds(_nfcDataStructure.MultiOneDirtyBytes);
         }
 
         // When every dirty bit is set, the result is the parity check. Otherwise the result is the
@@ -366,8 +366,8 @@ internal abstract partial class NfcMemoryBankBase
 
         // The version is taken from the cached offsets, not read from the tag, so it reflects the
         // registry's current state.
-        majorVersion = read_memoryBank.WriteOffset;
-        minorVersion = read_memoryBank.ReadOffset;
+        majorVersion = read_memoryBank.Version;
+        minorVersion = read_memoryBank.LastAddress;
         return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), null);
     }
 
@@ -408,7 +408,7 @@ internal abstract partial class NfcMemoryBankBase
 
     private CommunicationResult CommitDirtyBytes()
     {
-        var dirtyBytes = _nfcDataStructure.Payload;
+        var dirtyBytes = _nfcDataStructure.MultiOneDirtyBytes;
         // The dirty bytes are written only after the banks have been committed, so an interrupted
         // commit leaves the old dirty state on the tag.
         if (!NfcExtensions.WriteBlocks(ResourceAccess.GetInt(35), ResourceAccess.GetInt(7), dirtyBytes, _adapter))
@@ -432,7 +432,7 @@ internal abstract partial class NfcMemoryBankBase
         }
 
         //the tag holds other dirty bytes than were written, so take over what the tag holds
-        _nfcDataStructure.Payload = unlockDirty;
+        _nfcDataStructure.MultiOneDirtyBytes = unlockDirty;
         return new CommunicationResult((ResultValue)ResourceAccess.GetInt(7), unlockDirty);
     }
 
@@ -442,7 +442,7 @@ internal abstract partial class NfcMemoryBankBase
         // The payload is reversed before it becomes a BitArray, so bit 0 is the lowest bit of the
         // last payload byte and the last bit is the highest bit of the first byte, which holds the
         // parity.
-        var bank = new BitArray(_nfcDataStructure.Payload.Reverse().ToArray());
+        var bank = new BitArray(_nfcDataStructure.MultiOneDirtyBytes.Reverse().ToArray());
 
         // The last bit is the parity bit and is left out of the count, so only the dirty bits are
         // counted.
@@ -500,7 +500,7 @@ internal abstract partial class NfcMemoryBankBase
     {
         // Bit indices follow the reversed layout used in ValidateDirtyBytes, so callers must pass
         // indices from that layout.
-        var dirtyBank = new BitArray(_nfcDataStructure.Payload.Reverse().ToArray());
+        var dirtyBank = new BitArray(_nfcDataStructure.MultiOneDirtyBytes.Reverse().ToArray());
         foreach (var index in dirtyBitIndices)
         {
             dirtyBank.Set(index, valueToSet);
@@ -509,10 +509,10 @@ internal abstract partial class NfcMemoryBankBase
         // CopyTo writes the bits back in reversed byte order, and the next line reverses the
         // payload again to restore the tag's order. Both steps are needed, or the bytes end up
         // swapped.
-        dirtyBank.CopyTo(_nfcDataStructure.Payload, ResourceAccess.GetInt(6));
-        // This reassigns Payload instead of reversing it in place, so the registry receives a new
+        dirtyBank.CopyTo(_nfcDataStructure.MultiOneDirtyBytes, ResourceAccess.GetInt(6));
+        // This reassigns MultiOneDirtyBytes instead of reversing it in place, so the registry receives a new
         // array.
-        _nfcDataStructure.Payload = _nfcDataStructure.Payload.Reverse().ToArray();
+        _nfcDataStructure.MultiOneDirtyBytes = _nfcDataStructure.MultiOneDirtyBytes.Reverse().ToArray();
     }
 
     /// <summary>
@@ -521,12 +521,12 @@ internal abstract partial class NfcMemoryBankBase
     /// <param name="valueToSet">Boolean value to set the bits to</param>
     private void SetAllDirtyBits(bool valueToSet)
     {
-        var dirtyBank = new BitArray(_nfcDataStructure.Payload.Reverse().ToArray());
+        var dirtyBank = new BitArray(_nfcDataStructure.MultiOneDirtyBytes.Reverse().ToArray());
         // SetAll also changes the parity bit, so UpdateParityBit has to run afterwards to make the
         // bytes valid again.
         dirtyBank.SetAll(valueToSet);
-        dirtyBank.CopyTo(_nfcDataStructure.Payload, ResourceAccess.GetInt(6));
-        _nfcDataStructure.Payload = _nfcDataStructure.Payload.Reverse().ToArray();
+        dirtyBank.CopyTo(_nfcDataStructure.MultiOneDirtyBytes, ResourceAccess.GetInt(6));
+        _nfcDataStructure.MultiOneDirtyBytes = _nfcDataStructure.MultiOneDirtyBytes.Reverse().ToArray();
     }
 
     /// <summary>
@@ -535,7 +535,7 @@ internal abstract partial class NfcMemoryBankBase
     private void UpdateParityBit()
     {
         var setBitCount = ResourceAccess.GetInt(6);
-        var dirtyBank = new BitArray(_nfcDataStructure.Payload.Reverse().ToArray());
+        var dirtyBank = new BitArray(_nfcDataStructure.MultiOneDirtyBytes.Reverse().ToArray());
         for (var i = ResourceAccess.GetInt(6); i < dirtyBank.Length - ResourceAccess.GetInt(7); i = i + ResourceAccess.GetInt(7))
         {
             if (!dirtyBank.Get(i))
@@ -549,8 +549,8 @@ internal abstract partial class NfcMemoryBankBase
         // The parity bit is the last bit of the reversed array. It is stored as true when the
         // dirty-bit count is odd, which matches what ValidateDirtyBytes expects.
         dirtyBank.Set(dirtyBank.Length - ResourceAccess.GetInt(7), parity);
-        dirtyBank.CopyTo(_nfcDataStructure.Payload, ResourceAccess.GetInt(6));
-        _nfcDataStructure.Payload = _nfcDataStructure.Payload.Reverse().ToArray();
+        dirtyBank.CopyTo(_nfcDataStructure.MultiOneDirtyBytes, ResourceAccess.GetInt(6));
+        _nfcDataStructure.MultiOneDirtyBytes = _nfcDataStructure.MultiOneDirtyBytes.Reverse().ToArray();
     }
 
     /// <summary>
@@ -601,8 +601,8 @@ internal abstract partial class NfcMemoryBankBase
         if (address == 0)
         {
             var data = new byte[ResourceAccess.GetInt(7)];
-            // Address 0 reports ReadOffset, the same value GetVersion returns as minorVersion.
-            data[ResourceAccess.GetInt(6)] = memoryBankToRead.ReadOffset;
+            // Address 0 reports LastAddress, the same value GetVersion returns as minorVersion.
+            data[ResourceAccess.GetInt(6)] = memoryBankToRead.LastAddress;
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), data);
         }
         if (address == ResourceAccess.GetInt(7))
@@ -618,8 +618,8 @@ internal abstract partial class NfcMemoryBankBase
         if (address == ResourceAccess.GetInt(1))
         {
             var data = new byte[ResourceAccess.GetInt(7)];
-            // This address reports WriteOffset, the same value GetVersion returns as majorVersion.
-            data[ResourceAccess.GetInt(6)] = memoryBankToRead.WriteOffset;
+            // This address reports Version, the same value GetVersion returns as majorVersion.
+            data[ResourceAccess.GetInt(6)] = memoryBankToRead.Version;
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), data);
         }
         // This is reached only for a header address with no cached answer. ReadBytes sends only
@@ -640,13 +640,13 @@ internal abstract partial class NfcMemoryBankBase
         if (address == 0)
         {
             var data = new byte[ResourceAccess.GetInt(7)];
-            data[ResourceAccess.GetInt(6)] = memoryBankToRead.ReadOffset;
+            data[ResourceAccess.GetInt(6)] = memoryBankToRead.LastAddress;
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), data);
         }
         if (address == ResourceAccess.GetInt(7))
         {
             var data = new byte[ResourceAccess.GetInt(7)];
-            data[ResourceAccess.GetInt(6)] = memoryBankToRead.WriteOffset;
+            data[ResourceAccess.GetInt(6)] = memoryBankToRead.Version;
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), data);
         }
         if (address == ResourceAccess.GetInt(9))

@@ -25,27 +25,27 @@ internal abstract class TagMemoryReader
 
     protected const int MO_DIRTY_BYTES_LENGTH_SECTOR_1 = 4;
 
-    private int _sectorSize;
+    private int _memoryBankEntryLength;
 
     private MemoryBankRegistry _tagData;
 
-    private int _maxSectors;
+    private int _maxMemoryBanks;
 
     internal TagMemoryReader()
     {
-        MaxSectors = ResourceAccess.GetInt(28);
-        SectorSize = ResourceAccess.GetInt(10);
+        MaxMemoryBanks = ResourceAccess.GetInt(28);
+        MemoryBankEntryLength = ResourceAccess.GetInt(10);
     }
 
-    protected int SectorSize
+    protected int MemoryBankEntryLength
     {
         get
         {
-            return _sectorSize;
+            return _memoryBankEntryLength;
         }
         set
         {
-            _sectorSize = value;
+            _memoryBankEntryLength = value;
         }
     }
 
@@ -61,51 +61,48 @@ internal abstract class TagMemoryReader
         }
     }
 
-    protected int MaxSectors
+    protected int MaxMemoryBanks
     {
         get
         {
-            return _maxSectors;
+            return _maxMemoryBanks;
         }
         set
         {
-            _maxSectors = value;
+            _maxMemoryBanks = value;
         }
     }
 
     /// <summary>
-    /// Steps run in a fixed order: the header must be parsed before the write status and ErrorCode
-    /// are checked, and the payload is copied from the untrimmed data before sector one is trimmed.
+    /// Steps run in a fixed order: the header must be parsed before the header version and MemoryBankCount
+    /// are checked, and the dirty bytes are copied from the untrimmed data before sector one is trimmed.
     /// </summary>
     internal NfcMemoryBankBase ReadTag(NfcAdapter adapter, byte[] receivedData, int maxNumberOfSector1Mbs)
     {
-        byte[] array = null;
-        int num = 0;
         Reset();
         ParseHeader(receivedData);
         // Header versions outside the accepted range are rejected before any memorybank is built.
-        if (TagData.WriteStatus < ResourceAccess.GetInt(7) || TagData.WriteStatus > ResourceAccess.GetInt(8))
+        if (TagData.HeaderVersion < ResourceAccess.GetInt(7) || TagData.HeaderVersion > ResourceAccess.GetInt(8))
         {
             throw new NotSupportedException(string.Format(Strings.ResourceMessage15));
         }
         deserializeOrCreateMbs(receivedData);
-        // ErrorCode is used as a sector count here and sizes the checksum buffer below, so it is
-        // bounded by MaxSectors first.
-        if (TagData.ErrorCode > MaxSectors)
+        // MemoryBankCount sizes the checksum buffer below, so it is bounded by MaxMemoryBanks first.
+        if (TagData.MemoryBankCount > MaxMemoryBanks)
         {
             throw new ArgumentException(string.Format(Strings.ResourceMessage08));
         }
-        CopyPayload(receivedData);
-        array = TrimSectorOneData(receivedData, maxNumberOfSector1Mbs);
-        array = ReadSectorOneData(array, maxNumberOfSector1Mbs);
-        // The checksum covers ErrorCode sectors plus a fixed extra length.
-        num = TagData.ErrorCode * SectorSize + ResourceAccess.GetInt(8);
-        byte[] array2 = new byte[num];
+        CopyMultiOneDirtyBytes(receivedData);
+        byte[] sectorOneData = TrimSectorOneData(receivedData, maxNumberOfSector1Mbs);
+        sectorOneData = ReadSectorOneData(sectorOneData, maxNumberOfSector1Mbs);
+        // The checksum covers MemoryBankCount memory bank entries plus a fixed extra length.
+        int checksumLength = TagData.MemoryBankCount * MemoryBankEntryLength + ResourceAccess.GetInt(8);
+        byte[] checksumData = new byte[checksumLength];
         // A buffer shorter than the computed length surfaces as a BlockCopy range or argument
         // error, which is reported as one ArgumentException.
         try
         {
-            Buffer.BlockCopy(crcsToBeChecked(array), ResourceAccess.GetInt(7), array2, ResourceAccess.GetInt(6), num);
+            Buffer.BlockCopy(crcsToBeChecked(sectorOneData), ResourceAccess.GetInt(7), checksumData, ResourceAccess.GetInt(6), checksumLength);
         }
         catch (ArgumentOutOfRangeException)
         {
@@ -116,11 +113,11 @@ internal abstract class TagMemoryReader
             throw new ArgumentException(string.Format(Strings.ResourceMessage04));
         }
         // StoreData is only reached when the computed checksum matches the stored one.
-        if (!Calculation.CalculateCheckSum(array2).Equals(TagData.ReadStatus))
+        if (!Calculation.CalculateCheckSum(checksumData).Equals(TagData.Checksum))
         {
             throw new ArgumentException(string.Format(Strings.ResourceMessage03));
         }
-        StoreData(array);
+        StoreData(sectorOneData);
         return CreateResult(adapter);
     }
 
@@ -138,16 +135,14 @@ internal abstract class TagMemoryReader
 
     protected abstract NfcMemoryBankBase CreateResult(NfcAdapter adapter);
 
-    private void CopyPayload(byte[] receivedData)
+    private void CopyMultiOneDirtyBytes(byte[] receivedData)
     {
-        MemoryBankRegistry tagData = TagData;
-        byte[] array = new byte[ResourceAccess.GetInt(5)];
-        tagData.Payload = array;
-        int num = ResourceAccess.GetInt(6);
-        while (num < ResourceAccess.GetInt(5))
+        TagData.MultiOneDirtyBytes = new byte[ResourceAccess.GetInt(5)];
+        int index = ResourceAccess.GetInt(6);
+        while (index < ResourceAccess.GetInt(5))
         {
-            TagData.Payload[num] = receivedData[ResourceAccess.GetInt(21) + num];
-            num += ResourceAccess.GetInt(7);
+            TagData.MultiOneDirtyBytes[index] = receivedData[ResourceAccess.GetInt(21) + index];
+            index += ResourceAccess.GetInt(7);
         }
     }
 
@@ -155,7 +150,7 @@ internal abstract class TagMemoryReader
     {
         // With more memorybanks than sector one holds, the bytes between the two resource offsets
         // are dropped and the rest joined on; otherwise the array is returned unchanged.
-        if (TagData.ErrorCode > maxNumberOfSector1Mbs)
+        if (TagData.MemoryBankCount > maxNumberOfSector1Mbs)
         {
             return receivedData.Take(ResourceAccess.GetInt(21)).Concat(receivedData.Skip(ResourceAccess.GetInt(33))).ToArray();
         }
