@@ -21,7 +21,7 @@ sealed class BankFilterV1Command : NfcMemoryBankBase {
     /// <summary>
     /// Returns the result built from resource 6 without touching the device or the record.
     /// </summary>
-    internal override NfcCommunication.CommunicationResult ReadBankContents(List<ushort> memoryBankIds) {
+    internal override NfcCommunication.CommunicationResult WriteDirtyBits(List<ushort> memoryBankIds) {
         return new NfcCommunication.CommunicationResult((NfcCommunication.ResultValue)ResourceAccess.GetInt(6), null);
     }
 

@@ -23,7 +23,7 @@ internal abstract class CapabilitiesCommunicator : NfcMemoryBankBase
         BaseAddress = 5;
     }
 
-    public override void HandleNodeStatus(NetworkNode node, ReadWriteStatus status)
+    public override void ReadOwpCapabilities(NetworkNode node, ReadWriteStatus status)
     {
         // Fresh properties per call so a previous node's values never leak into this result.
         _deviceProperties = new DeviceProperties();

@@ -25,7 +25,7 @@ class DirtyBytesV2Command : CapabilitiesCommunicator
     /// Sets one bit per requested bank in DirtyBytes, writes the whole array, then replaces it with a
     /// fresh array.
     /// </summary>
-    internal override NfcCommunication.CommunicationResult ReadBankContents(List<ushort> memoryBankIds) {
+    internal override NfcCommunication.CommunicationResult WriteDirtyBits(List<ushort> memoryBankIds) {
         if (memoryBankIds == null) {
             throw new ArgumentNullException(ErrorMessages.GetMessage(8131));
         }

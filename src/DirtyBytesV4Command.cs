@@ -24,7 +24,7 @@ class DirtyBytesV4Command : CapabilitiesCommunicator
     /// Same flow as the V2 command, but acts on DirtyBytes and takes positions from each bank's
     /// Index.
     /// </summary>
-    internal override NfcCommunication.CommunicationResult ReadBankContents(List<ushort> memoryBankIds) {
+    internal override NfcCommunication.CommunicationResult WriteDirtyBits(List<ushort> memoryBankIds) {
         if (memoryBankIds == null) {
             throw new ArgumentNullException(ErrorMessages.GetMessage(8131));
         }

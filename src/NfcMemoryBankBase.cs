@@ -48,11 +48,11 @@ internal abstract partial class NfcMemoryBankBase
     private readonly NfcAdapter _adapter;
     private readonly MemoryBankRegistry _nfcDataStructure;
 
-    private EventHandler<StatusEventArgs> ReadOwpCapabilitiesDone;
+    private EventHandler<StatusEventArgs> _readOwpCapabilitiesDone;
 
     private int _baseAddress;
 
-    internal abstract CommunicationResult ReadBankContents(List<ushort> memoryBankIds);
+    internal abstract CommunicationResult WriteDirtyBits(List<ushort> memoryBankIds);
 
     internal abstract CommunicationResult FindBankIndices(IEnumerable<ushort> memoryBankIds, out List<int> indices);
 
@@ -66,7 +66,7 @@ internal abstract partial class NfcMemoryBankBase
         _adapter.Initialize();
     }
 
-    public event EventHandler<StatusEventArgs> StatusChanged
+    public event EventHandler<StatusEventArgs> ReadOwpCapabilitiesDone
     {
         add
         {
@@ -74,12 +74,12 @@ internal abstract partial class NfcMemoryBankBase
             // CompareExchange until no other thread has replaced the field in between.
             EventHandler<StatusEventArgs> current;
             EventHandler<StatusEventArgs> previous;
-            current = ReadOwpCapabilitiesDone;
+            current = _readOwpCapabilitiesDone;
             do
             {
                 previous = current;
                 EventHandler<StatusEventArgs> combined = (EventHandler<StatusEventArgs>) System.Delegate.Combine(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref ReadOwpCapabilitiesDone, combined, previous);
+                current = System.Threading.Interlocked.CompareExchange(ref _readOwpCapabilitiesDone, combined, previous);
             }
             while ((object) current != (object) previous);
         }
@@ -87,12 +87,12 @@ internal abstract partial class NfcMemoryBankBase
         {
             EventHandler<StatusEventArgs> current;
             EventHandler<StatusEventArgs> previous;
-            current = ReadOwpCapabilitiesDone;
+            current = _readOwpCapabilitiesDone;
             do
             {
                 previous = current;
                 EventHandler<StatusEventArgs> reduced = (EventHandler<StatusEventArgs>) System.Delegate.Remove(previous, value);
-                current = System.Threading.Interlocked.CompareExchange(ref ReadOwpCapabilitiesDone, reduced, previous);
+                current = System.Threading.Interlocked.CompareExchange(ref _readOwpCapabilitiesDone, reduced, previous);
             }
             while ((object) current != (object) previous);
         }
@@ -104,7 +104,7 @@ internal abstract partial class NfcMemoryBankBase
         set { _baseAddress = value; }
     }
 
-    public virtual void HandleNodeStatus(NetworkNode node, ReadWriteStatus status)
+    public virtual void ReadOwpCapabilities(NetworkNode node, ReadWriteStatus status)
     {
         OnCapabilitiesInitializationDone(this, new OwpInitializeEventArgs(true, null, false));
     }
@@ -280,7 +280,7 @@ internal abstract partial class NfcMemoryBankBase
     /// <param name="memoryBankIds">Memory bank IDs to commit (ushorts).</param>
     /// <returns>Returns the status of the attempted write to the tag.</returns>
     /// <exception cref="ArgumentNullException">Thrown when <paramref name="memoryBankIds"/>> is <c>null</c>.</exception>
-    internal CommunicationResult ReadMemoryBanks(List<ushort> memoryBankIds)
+    internal CommunicationResult MarkMemoryBanksToWrite(List<ushort> memoryBankIds)
     {
         if (memoryBankIds == null)
         {
@@ -292,8 +292,8 @@ internal abstract partial class NfcMemoryBankBase
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), null);
         }
 
-        // The bool flag tells CommitMemoryBanks whether this is a read or a write commit. The
-        // write path passes the other ResourceAccess value.
+        // The bool flag tells CommitMemoryBanks whether the banks are about to be written or were
+        // written. MarkMemoryBanksWritten passes the other ResourceAccess value.
         var writeResult = CommitMemoryBanks(null, memoryBankIds, ResourceAccess.GetInt(6) != 0);
         // The dirty bytes are committed only after every bank has succeeded, so a failed bank
         // commit never updates the dirty markers.
@@ -305,7 +305,7 @@ internal abstract partial class NfcMemoryBankBase
         return writeResult;
     }
 
-    internal CommunicationResult WriteMemoryBanks(List<ushort> allWritableMemoryBanks, List<ushort> memoryBankIds)
+    internal CommunicationResult MarkMemoryBanksWritten(List<ushort> allWritableMemoryBanks, List<ushort> memoryBankIds)
     {
         if (memoryBankIds == null)
             throw new ArgumentNullException(ErrorMessages.GetMessage(8131));
@@ -377,7 +377,7 @@ internal abstract partial class NfcMemoryBankBase
     {
         // The handler is copied to a local first, so an unsubscribe on another thread after the
         // null check cannot cause a null call.
-        var eventHandler = ReadOwpCapabilitiesDone;
+        var eventHandler = _readOwpCapabilitiesDone;
         if (eventHandler == null) return;
         eventHandler(sender, eventArgs);
     }

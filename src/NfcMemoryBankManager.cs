@@ -98,11 +98,11 @@ internal class NfcMemoryBankManager : INfcMemoryManager
 
     public void ReadOwpCapabilities(NetworkNode node, ReadWriteStatus status)
     {
-        // The handler's status events are forwarded to subscribers of this class; the earlier
+        // The handler's capabilities event is forwarded to subscribers of this class; the earlier
         // subscription is removed first, so each call adds it only once.
-        _nfcMemoryBankHandler.StatusChanged -= ReadOwpCapabilitiesDone;
-        _nfcMemoryBankHandler.StatusChanged += ReadOwpCapabilitiesDone;
-        _nfcMemoryBankHandler.HandleNodeStatus(node, status);
+        _nfcMemoryBankHandler.ReadOwpCapabilitiesDone -= ReadOwpCapabilitiesDone;
+        _nfcMemoryBankHandler.ReadOwpCapabilitiesDone += ReadOwpCapabilitiesDone;
+        _nfcMemoryBankHandler.ReadOwpCapabilities(node, status);
     }
 
     /// <summary>
@@ -256,7 +256,7 @@ internal class NfcMemoryBankManager : INfcMemoryManager
             // Only the dirty markers for banks touched in this session are handled, and the
             // session set is cleared whether or not that succeeds.
             communicationResult =
-                _nfcMemoryBankHandler.ReadBankContents(_modifiedMemoryBanksInThisWriteSession.ToList());
+                _nfcMemoryBankHandler.WriteDirtyBits(_modifiedMemoryBanksInThisWriteSession.ToList());
         }
         _modifiedMemoryBanksInThisWriteSession.Clear();
         return communicationResult;
@@ -269,7 +269,7 @@ internal class NfcMemoryBankManager : INfcMemoryManager
         {
             return new CommunicationResult(ResultValue.NoOwpSelected, null);
         }
-        return _nfcMemoryBankHandler.ReadMemoryBanks(GetMemoryBankIds(node, memorybankIds));
+        return _nfcMemoryBankHandler.MarkMemoryBanksToWrite(GetMemoryBankIds(node, memorybankIds));
     }
 
     public CommunicationResult UnsetMultiOneDirtyBits(NetworkNode node)
@@ -291,7 +291,7 @@ internal class NfcMemoryBankManager : INfcMemoryManager
         // The ids are converted to device numbering before they reach the handler.
         List<ushort> allWritableMemoryBankIds = GetMemoryBankIds(node, _writableMemoryBanksOfSelectedDevice);
 
-        writeCommunicationResult = _nfcMemoryBankHandler.WriteMemoryBanks(allWritableMemoryBankIds,
+        writeCommunicationResult = _nfcMemoryBankHandler.MarkMemoryBanksWritten(allWritableMemoryBankIds,
             _multioneDirtyBytesModifiedMemoryBanksInThisWriteSession.ToList());
 
         // The session set is cleared even if the write failed, so a failed clear is not retried
