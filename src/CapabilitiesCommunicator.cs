@@ -53,9 +53,9 @@ internal abstract class CapabilitiesCommunicator : NfcMemoryBankBase
     protected CommunicationResult WriteDirtyBytes(byte[] dirtyBytes)
     {
         byte[] dirtyRead;
-        bool readOperationStatus_1 = NfcExtensions.ReadBlocks(DIRTY_BYTES_BLOCK_ADDRESS, 1, out dirtyRead, _adapter);
+        bool readSucceeded = NfcExtensions.ReadBlocks(DIRTY_BYTES_BLOCK_ADDRESS, 1, out dirtyRead, _adapter);
 
-        if (readOperationStatus_1 == false)
+        if (readSucceeded == false)
         {
             return new CommunicationResult(ResultValue.Failed, dirtyBytes);
         }
@@ -71,9 +71,9 @@ internal abstract class CapabilitiesCommunicator : NfcMemoryBankBase
             newDirtyBytes[i] = (byte)(dirtyRead[i] | dirtyBytes[i]);
         }
 
-        bool readOperationStatus_2 = NfcExtensions.WriteBlocks(DIRTY_BYTES_BLOCK_ADDRESS, 1, newDirtyBytes, _adapter);
+        bool writeSucceeded = NfcExtensions.WriteBlocks(DIRTY_BYTES_BLOCK_ADDRESS, 1, newDirtyBytes, _adapter);
 
-        if (readOperationStatus_2 == false)
+        if (writeSucceeded == false)
         {
             return new CommunicationResult(ResultValue.Failed, newDirtyBytes);
         }
@@ -84,9 +84,9 @@ internal abstract class CapabilitiesCommunicator : NfcMemoryBankBase
         // A write can report success yet leave the block unchanged, so only a matching read-back
         // counts as success.
         byte[] dirtyVerifyRead;
-        bool readOperationStatus_3 = NfcExtensions.ReadBlocks(DIRTY_BYTES_BLOCK_ADDRESS, 1, out dirtyVerifyRead, _adapter);
+        bool verifyReadSucceeded = NfcExtensions.ReadBlocks(DIRTY_BYTES_BLOCK_ADDRESS, 1, out dirtyVerifyRead, _adapter);
 
-        if (readOperationStatus_3 == false)
+        if (verifyReadSucceeded == false)
         {
             return new CommunicationResult(ResultValue.Failed, newDirtyBytes);
         }

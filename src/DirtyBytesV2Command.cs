@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 
 class DirtyBytesV2Command : CapabilitiesCommunicator
 {
@@ -48,18 +47,18 @@ class DirtyBytesV2Command : CapabilitiesCommunicator
         foreach (var memoryBankIndex in indices) {
             // The byte offset counts down from resource 1, so higher positions land in lower array
             // slots.
-            var bitIndex = ResourceAccess.GetInt(1) - memoryBankIndex / ResourceAccess.GetInt(2);
+            var byteIndex = ResourceAccess.GetInt(1) - memoryBankIndex / ResourceAccess.GetInt(2);
 
             // A negative offset means the position lies beyond the flag bytes; throwing stops any
             // partial write.
-            if (bitIndex < ResourceAccess.GetInt(6)) {
+            if (byteIndex < ResourceAccess.GetInt(6)) {
                 throw new InvalidOperationException(string.Format(NfcCommunication.Strings.ResourceMessage02, memoryBankIndex));
             }
 
             var shiftIndex = memoryBankIndex % ResourceAccess.GetInt(2);
 
             // Bits accumulate across requests until a successful write resets the array.
-            this._nfcDataStructureV2.DirtyBytes[bitIndex] |= (byte)(ResourceAccess.GetInt(7) << (shiftIndex & ResourceAccess.GetInt(37)));
+            this._nfcDataStructureV2.DirtyBytes[byteIndex] |= (byte)(ResourceAccess.GetInt(7) << (shiftIndex & ResourceAccess.GetInt(37)));
         }
 
         result = WriteDirtyBytes(this._nfcDataStructureV2.DirtyBytes);

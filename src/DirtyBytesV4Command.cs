@@ -44,9 +44,9 @@ class DirtyBytesV4Command : CapabilitiesCommunicator
             return new NfcCommunication.CommunicationResult((NfcCommunication.ResultValue)ResourceAccess.GetInt(7), null);
         }
         foreach (var memoryBankIndex in indices) {
-            var bitIndex = ResourceAccess.GetInt(1) - memoryBankIndex / ResourceAccess.GetInt(2);
+            var byteIndex = ResourceAccess.GetInt(1) - memoryBankIndex / ResourceAccess.GetInt(2);
 
-            if (bitIndex < ResourceAccess.GetInt(6)) {
+            if (byteIndex < ResourceAccess.GetInt(6)) {
                 throw new InvalidOperationException(String.Format(NfcCommunication.Strings.ResourceMessage02, memoryBankIndex));
             }
 
@@ -54,7 +54,7 @@ class DirtyBytesV4Command : CapabilitiesCommunicator
 
             // The shift is masked with resource 37 so it never exceeds the range that value
             // permits.
-            this._nfcDataStructureV4.DirtyBytes[bitIndex] |= (byte)(ResourceAccess.GetInt(7) << (shiftIndex & ResourceAccess.GetInt(37)));
+            this._nfcDataStructureV4.DirtyBytes[byteIndex] |= (byte)(ResourceAccess.GetInt(7) << (shiftIndex & ResourceAccess.GetInt(37)));
         }
 
         result = this.WriteDirtyBytes(this._nfcDataStructureV4.DirtyBytes);

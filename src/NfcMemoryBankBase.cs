@@ -203,12 +203,12 @@ internal abstract partial class NfcMemoryBankBase
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(7), new byte[numberOfBytes]);
         }
 
-        var datastring = new byte[numberOfBytes];
+        var data = new byte[numberOfBytes];
         // This copies from the start of the requested range inside the blocks that were read, not
         // from the first block's start.
-        Array.Copy(blockData, blockOffset, datastring, ResourceAccess.GetInt(6), numberOfBytes);
+        Array.Copy(blockData, blockOffset, data, ResourceAccess.GetInt(6), numberOfBytes);
 
-        return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), datastring);
+        return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), data);
     }
 
     /// <summary>
@@ -360,14 +360,14 @@ internal abstract partial class NfcMemoryBankBase
     {
         majorVersion = (byte)ResourceAccess.GetInt(6);
         minorVersion = (byte)ResourceAccess.GetInt(6);
-        MemoryBank read_memoryBank;
-        if (!_nfcDataStructure.TryGetMemoryBank(memoryBankId, out read_memoryBank))
+        MemoryBank memoryBank;
+        if (!_nfcDataStructure.TryGetMemoryBank(memoryBankId, out memoryBank))
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(7), null);
 
         // The version is taken from the cached offsets, not read from the tag, so it reflects the
         // registry's current state.
-        majorVersion = read_memoryBank.Version;
-        minorVersion = read_memoryBank.LastAddress;
+        majorVersion = memoryBank.Version;
+        minorVersion = memoryBank.LastAddress;
         return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), null);
     }
 
@@ -416,24 +416,24 @@ internal abstract partial class NfcMemoryBankBase
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(7), null);
         }
 
-        byte[] unlockDirty;
+        byte[] dirtyBytesRead;
         // Reading the block back confirms that the tag holds exactly the bytes that were sent.
-        if (!NfcExtensions.ReadBlocks(ResourceAccess.GetInt(35), ResourceAccess.GetInt(7), out unlockDirty, _adapter))
+        if (!NfcExtensions.ReadBlocks(ResourceAccess.GetInt(35), ResourceAccess.GetInt(7), out dirtyBytesRead, _adapter))
         {
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(7), null);
         }
 
         // The comparison is element by element. An array of a different length never counts as
         // equal.
-        var dirtyCheckResults = Enumerable.SequenceEqual(unlockDirty, dirtyBytes);
+        var dirtyCheckResults = Enumerable.SequenceEqual(dirtyBytesRead, dirtyBytes);
         if (dirtyCheckResults)
         {
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(6), dirtyBytes);
         }
 
         //the tag holds other dirty bytes than were written, so take over what the tag holds
-        _nfcDataStructure.MultiOneDirtyBytes = unlockDirty;
-        return new CommunicationResult((ResultValue)ResourceAccess.GetInt(7), unlockDirty);
+        _nfcDataStructure.MultiOneDirtyBytes = dirtyBytesRead;
+        return new CommunicationResult((ResultValue)ResourceAccess.GetInt(7), dirtyBytesRead);
     }
 
     private Tuple<bool, bool> ValidateDirtyBytes()
