@@ -178,8 +178,6 @@ namespace NfcCommunication
 			SniffingAvailable = false;
 
 			_cancellationToken = cancellationToken;
-
-			return;
 		}
 
 		/// <summary>
@@ -190,7 +188,7 @@ namespace NfcCommunication
 			// Completion of the discover service is forwarded to the public events.
 			_discover.DiscoverCompleted += OnDiscoverAfterDiscoveryDone;
 			_discover.IdentifyCompleted += OnDiscoverAfterIdentifyDone;
-			_memoryManager.ReadOwpCapabilitiesDone += InitializeCommunication;
+			_memoryManager.ReadOwpCapabilitiesDone += OnCommInitializationDone;
 		}
 
 		/// <summary>
@@ -200,7 +198,7 @@ namespace NfcCommunication
 		{
 			_discover.DiscoverCompleted -= OnDiscoverAfterDiscoveryDone;
 			_discover.IdentifyCompleted -= OnDiscoverAfterIdentifyDone;
-			_memoryManager.ReadOwpCapabilitiesDone -= InitializeCommunication;
+			_memoryManager.ReadOwpCapabilitiesDone -= OnCommInitializationDone;
 		}
 
 		#endregion
@@ -707,7 +705,7 @@ namespace NfcCommunication
 				eventArgs = new InitializeFinalizeStatusEventArgs(success ? StatusResultValue.Success : StatusResultValue.Failed, dirtyBytesFound, false);
 			}
 
-			FinalizeCommunication(eventArgs);
+			OnCommFinalizationDone(eventArgs);
 		}
 
 		/// <summary>
@@ -845,7 +843,7 @@ namespace NfcCommunication
 			// A failed pre-check reports completion at once without reading the capabilities.
 			if (!eventArgs.Result)
             {
-                InitializeCommunication(this, eventArgs);
+                OnCommInitializationDone(this, eventArgs);
                 return;
             }
             
@@ -857,7 +855,7 @@ namespace NfcCommunication
 		/// </summary>
 		/// <param name="sender">The sender object</param>
 		/// <param name="eventArgs">The result of the initialization</param>
-		private void InitializeCommunication(object sender, StatusEventArgs eventArgs)
+		private void OnCommInitializationDone(object sender, StatusEventArgs eventArgs)
 		{
 			CommInitializationDone?.Invoke(this, eventArgs);
 		}
@@ -866,7 +864,7 @@ namespace NfcCommunication
 		/// Sends the event if the finalization is done.
 		/// </summary>
 		/// <param name="eventArgs">The parameters needed by the event.</param>
-		private void FinalizeCommunication(StatusEventArgs eventArgs)
+		private void OnCommFinalizationDone(StatusEventArgs eventArgs)
 		{
 			CommFinalizationDone?.Invoke(this, eventArgs);
 		}
@@ -1149,14 +1147,13 @@ namespace NfcCommunication
 			// read.
 			nodeInfo.TwelveNumberedCode = null;
 			nodeInfo.FirmwareRevision = null;
-			// 0xfffd and 65533 are the same memory bank id.
 			var systemConfigResult = _memoryManager.GetMemoryBankVersions(node, 0xfffd, out var memoryBankId, out var versionId);
 
             if (systemConfigResult.Result == ResultValue.Success)
             {
                 // A version not found in the database falls back to a fixed layout, memory bank 1
                 // version 31.
-                if (!_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(65533, memoryBankId, versionId))
+                if (!_memoryBanksDatabaseHandler.CheckIfMemoryBankIsSupported(0xfffd, memoryBankId, versionId))
                 {
                     memoryBankId = 1;
                     versionId = 31;
@@ -1182,14 +1179,14 @@ namespace NfcCommunication
 
                 if (getFirmwareRevisionParameterValues != null)
                 {
-                    systemConfigResult = _memoryManager.ReadMemoryBank(node, 65533,
+                    systemConfigResult = _memoryManager.ReadMemoryBank(node, 0xfffd,
                         Convert.ToByte(getFirmwareRevisionParameterValues.Offset),
                         Convert.ToByte(getFirmwareRevisionParameterValues.BytesToRead));
 
                     // Example: data bytes 0x01 and 0x2A give revision 0x012A = 298. This assumes
                     // at least two bytes were returned.
                     if (systemConfigResult.Result == ResultValue.Success)
-                        nodeInfo.FirmwareRevision = new int?(systemConfigResult.Data[0] << 8 | systemConfigResult.Data[1]);
+                        nodeInfo.FirmwareRevision = systemConfigResult.Data[0] << 8 | systemConfigResult.Data[1];
                 }
             }
 
