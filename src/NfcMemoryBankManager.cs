@@ -52,8 +52,8 @@ internal class NfcMemoryBankManager : INfcMemoryManager
     private const int HEADER_MEMORYBANK_LENGTH_V5 = 7;
     /// <summary> MAx amount of memorybanks supported in v5</summary>
     private const int MAX_NUMBER_OF_MEMORYBANKS_SECTOR1_V5 = 16;
-    /// <summary> Address of node identifiers </summary>
-    private const int ODM_ID_ADDRESS_V4_V5 = 8;
+    /// <summary> Address of the readable memorybank length (v4, v5) </summary>
+    private const int READABLE_MEMORYBANK_LENGTH_ADDRESS_V4_V5 = 8;
     #endregion
 
     #region private fields
@@ -115,14 +115,14 @@ internal class NfcMemoryBankManager : INfcMemoryManager
         _adapter.SelectDevice();
 
         // Read Header Structure
-        byte[] bufferedDataStructure = new byte[RF_BLOCK_ADDRESS_PER_SECTOR_AMOUNT * BYTES_PER_RF_BLOCK];
+        byte[] bufferedDataStructure = new byte[BYTES_PER_RF_SECTOR];
 
         // Reads the 32 blocks of sector 1, starting at block address 32, into one 128-byte buffer.
         int currentBlock = 0;
         while (currentBlock < RF_BLOCK_ADDRESS_PER_SECTOR_AMOUNT)
         {
             byte[] receivedData;
-            ResultValue resultValue = _adapter.ReadBlock((byte)(currentBlock + RF_BLOCK_ADDRESS_SECTOR_1), out receivedData);
+            ResultValue resultValue = _adapter.ReadBlock(currentBlock + RF_BLOCK_ADDRESS_SECTOR_1, out receivedData);
 
             // Break - If communication fails
             if (resultValue != ResultValue.Success)
@@ -600,10 +600,10 @@ internal class NfcMemoryBankManager : INfcMemoryManager
         int headerLength = 0;
         // Only versions above 3 carry the length byte; for older versions, and for buffers too
         // short to reach the length address, a length of 0 is passed on.
-        if (headerVersion > MEMORYBANK_HEADER_OVERHEAD && bufferedDataStructure.Length >= ODM_ID_ADDRESS_V4_V5)
+        if (headerVersion > MEMORYBANK_HEADER_OVERHEAD && bufferedDataStructure.Length >= READABLE_MEMORYBANK_LENGTH_ADDRESS_V4_V5)
         {
             // Masking with 0xFF keeps the byte value in 0 to 255.
-            headerLength = bufferedDataStructure[ODM_ID_ADDRESS_V4_V5] & 0xFF;
+            headerLength = bufferedDataStructure[READABLE_MEMORYBANK_LENGTH_ADDRESS_V4_V5] & 0xFF;
         }
         _adapter.SetReadableMemorybankLength(headerLength);
     }

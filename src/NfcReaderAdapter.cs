@@ -107,7 +107,7 @@ internal class NfcReaderAdapter : NfcAdapter
     /// Returns a string representation of the device hardaware version.
     /// </summary>
     /// <returns></returns>
-    public string GetUidString()
+    public string GetHardwareVersionString()
     {
         if (!_readerSelected) return string.Empty;
         var builder = new StringBuilder();
@@ -144,7 +144,7 @@ internal class NfcReaderAdapter : NfcAdapter
     /// Gets the full list of NFC readers connected to the PC and returns the result.
     /// </summary>
     /// <returns></returns>
-    public NfcResult GetStatusCode() => _readerSelected ? (NfcResult)NativeNfc.GetNfcReaders() : NfcResult.ConnectionError;
+    public NfcResult GetNfcReaders() => _readerSelected ? (NfcResult)NativeNfc.GetNfcReaders() : NfcResult.ConnectionError;
 
     /// <summary>
     /// Writes a block to the A.Card.
@@ -241,12 +241,12 @@ internal class NfcReaderAdapter : NfcAdapter
     }
 
     /// <summary>
-    /// Passes the Odm id to the underlying NFC interop layer for use in the device check.
+    /// Passes the readable memorybank length of the tag header to the underlying NFC interop layer.
     /// </summary>
-    /// <param name="odmId">The Odm id being passed from the root of the application.</param>
-    public void SetReadableMemorybankLength(int odmId)
+    /// <param name="length">The readable memorybank length read from the tag header.</param>
+    public void SetReadableMemorybankLength(int length)
     {
-        NativeNfc.SetOdmId(odmId);
+        NativeNfc.SetOdmId(length);
     }
 
     public void Initialize()
