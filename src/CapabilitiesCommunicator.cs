@@ -110,13 +110,13 @@ internal abstract class CapabilitiesCommunicator : NfcMemoryBankBase
     {
         OwpInitializeEventArgs e = new OwpInitializeEventArgs(result, null, cancelled);
 
-        var f = features.FirstOrDefault(fr => fr.FeatureSettings.FeatureId == FeatureSet.Owp.FeatureId);
-        if (f != null)
+        var owpFeature = features.FirstOrDefault(fr => fr.FeatureSettings.FeatureId == FeatureSet.Owp.FeatureId);
+        if (owpFeature != null)
         {
             if (_deviceProperties.SupportsOemWriteProtection != null)
             {
                 if (_deviceProperties.SupportsOemWriteProtection.Value)
-                    e.FeatureResult = f;
+                    e.FeatureResult = owpFeature;
             }
         }
 
