@@ -184,8 +184,8 @@ internal abstract partial class NfcMemoryBankBase
             return new CommunicationResult((ResultValue)ResourceAccess.GetInt(8), new byte[numberOfBytes]);
         }
 
-        // The tag offset is the bank's StartAddress plus the address taken relative to the header. For
-        // example, StartAddress 16 and address 5 with BaseAddress 3 give byte 18 on the tag.
+        // The tag offset is the bank's StartAddress plus the address taken relative to the header.
+        // For example, StartAddress 16 and address 5 with BaseAddress 3 give byte 18 on the tag.
         byte increment = GetBankOffset(addr, memoryBankId == ResourceAccess.GetInt(34));
 
         int datastart = memoryBank.StartAddress;
@@ -510,8 +510,8 @@ internal abstract partial class NfcMemoryBankBase
         // payload again to restore the tag's order. Both steps are needed, or the bytes end up
         // swapped.
         dirtyBank.CopyTo(_nfcDataStructure.MultiOneDirtyBytes, ResourceAccess.GetInt(6));
-        // This reassigns MultiOneDirtyBytes instead of reversing it in place, so the registry receives a new
-        // array.
+        // This reassigns MultiOneDirtyBytes instead of reversing it in place, so the registry
+        // receives a new array.
         _nfcDataStructure.MultiOneDirtyBytes = _nfcDataStructure.MultiOneDirtyBytes.Reverse().ToArray();
     }
 
